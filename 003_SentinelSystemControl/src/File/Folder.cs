@@ -1,0 +1,14 @@
+using CompanionLib;
+using System.IO;
+using System.Windows.Forms;
+
+namespace SentinelSystemControl.File
+{
+    class Folder
+    {
+        public Folder()
+        {
+
+        }
+    }
+}

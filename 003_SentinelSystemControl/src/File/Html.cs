@@ -1,0 +1,11 @@
+using CompanionLib;
+
+namespace SentinelSystemControl.File
+{
+    class Html
+    {
+        public Html()
+        {
+        }
+    }
+}
