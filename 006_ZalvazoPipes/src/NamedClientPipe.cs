@@ -41,8 +41,14 @@ namespace Zalvazo.Pipes
                 // Blocks until a server with this name is available.
                 pcs.Connect();
                 // Message read mode is needed for IsMessageComplete in EndRead; it can only be set
-                // after connecting.
-                pcs.ReadMode = PipeTransmissionMode.Message;
+                // after connecting, and where it is not supported the pipe stays in byte mode.
+                try
+                {
+                    pcs.ReadMode = PipeTransmissionMode.Message;
+                }
+                catch (PlatformNotSupportedException)
+                {
+                }
             }
 
             // return true/false as per status of open pipe

@@ -79,9 +79,17 @@ namespace Zalvazo.Pipes
 
         private void CreatePipe(string pipeName)
         {
-            // Allows one instance per name, uses message mode so messages keep their bounds, and
-            // sets the asynchronous option used by BeginRead and BeginWrite.
-            PipeStreamInstance = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+            // Allows one instance per name, uses message mode so messages keep their bounds where
+            // the platform supports it (byte mode elsewhere), and sets the asynchronous option used
+            // by BeginRead and BeginWrite.
+            try
+            {
+                PipeStreamInstance = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Message, PipeOptions.Asynchronous);
+            }
+            catch (PlatformNotSupportedException)
+            {
+                PipeStreamInstance = new NamedPipeServerStream(pipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            }
         }
     } // NamedServerPipe
 } // namespace Zalvazo.Pipes

@@ -41,8 +41,8 @@ namespace Zalvazo.Pipes
     public abstract class Pipe
     {
         /// <summary>
-        /// Each read is issued for this many bytes; longer messages are assembled from several
-        /// reads in EndRead.
+        /// Each read is issued for this many bytes; in message mode longer messages are assembled
+        /// from several reads in EndRead.
         /// </summary>
         public const int BufferSize = 716800;   // maximum pipe buffer size (700Kb)
 
@@ -215,8 +215,9 @@ namespace Zalvazo.Pipes
                         bytesRead = m_pipeStream.EndRead(result);
                         ms.Write(this.m_buffer, 0, bytesRead);
 
-                        //  pull down the rest of the bits in the message
-                        while (!m_pipeStream.IsMessageComplete)
+                        //  pull down the rest of the bits in the message (byte mode has no
+                        //  message bounds, so each read is passed on as it comes)
+                        while (m_pipeStream.ReadMode == PipeTransmissionMode.Message && !m_pipeStream.IsMessageComplete)
                         {
                             bytesRead = m_pipeStream.Read(m_buffer, 0, Pipe.BufferSize);
                             ms.Write(m_buffer, 0, bytesRead);
