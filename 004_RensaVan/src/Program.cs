@@ -19,7 +19,7 @@ namespace RensaVan
         static bool run = true;
         static void Main(string[] args)
         {
-            StartTeamSpeak();
+            ProcessArgs(args.Length > 0 ? args[0] : "1");
         }
 
         private static void keepAliveElapsed(object sender, ElapsedEventArgs e)
@@ -39,6 +39,7 @@ namespace RensaVan
             switch (arg)
             {
                 case "1":
+                    StartTeamSpeak();
                     break;
                 case "2":
                     StartConsole();
