@@ -28,6 +28,14 @@ namespace DeviceConsole
             string linkName = args[0];
             ushort deviceAppId = ushort.Parse(args[1]);
 
+            // A device left plugged in by a console that was killed is unplugged first.
+            string entryPath = Path.Combine(DeviceList.FolderOf(MultiplexerBulk.InterfaceGuid), linkName);
+            if (File.Exists(entryPath))
+            {
+                File.Delete(entryPath);
+                Thread.Sleep(1000);
+            }
+
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var entry = new Dictionary<string, string>();
@@ -67,7 +75,7 @@ namespace DeviceConsole
                 link.Send(packet);
             }
 
-            File.Delete(Path.Combine(DeviceList.FolderOf(MultiplexerBulk.InterfaceGuid), linkName));
+            File.Delete(entryPath);
             Console.WriteLine("unplugged " + linkName);
             return 0;
         }

@@ -60,7 +60,7 @@ namespace SentinelSystemControl.File
                     data.Add("filedata", bytes);
                     data.Add("mime", "bytes/plain");
                     data.Add("charset", "utf-8");
-                    data.Add("name", filename);
+                    data["name"] = filename;
                 }
             }
         }
@@ -84,7 +84,7 @@ namespace SentinelSystemControl.File
                     data.Add("filedata", bytes);
                     data.Add("mime", "bytes/gz");
                     data.Add("charset", "utf-8");
-                    data.Add("name", filename);
+                    data["name"] = filename;
                 }
             }
         }

@@ -75,6 +75,7 @@ namespace SentinelSystemControl.Infomation
 
         private void GetUTC(ref DataDictionary data)
         {
+            data.Remove(ApiSubjectObject.APP_ID_KEY);
             if (data.Count == 0)
             {
 
