@@ -15,7 +15,7 @@ namespace Tests
     /// The charge-limit window driven through its own controls; the controller, battery and machine
     /// are the driver stand-in's settings.
     /// </summary>
-    [Collection("BatteryCareFunction")]
+    [Collection("Windows")]
     public class BatteryCareFunctionTests
     {
         private readonly string m_ecFile = Path.Combine(Path.GetTempPath(), "bcf-ec-" + Guid.NewGuid().ToString("N"));

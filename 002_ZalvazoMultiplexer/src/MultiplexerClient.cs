@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading;
 using Zalvazo.Pipes;
 
@@ -13,6 +14,8 @@ namespace Zalvazo.Multiplexer
     public class MultiplexerClient
     {
         private const int AnswerTimeoutMilliseconds = 5000;
+        private const int RegisterTimeoutMilliseconds = 2000;
+        private static readonly object s_registerLock = new object();
         private const int RetryMilliseconds = 500;
 
         private readonly ushort m_appId;
@@ -44,7 +47,7 @@ namespace Zalvazo.Multiplexer
                 FullDuplexNamedPipe pipe = m_pipe;
                 try
                 {
-                    return pipe != null && pipe.IsConnected;
+                    return pipe != null && m_ready.WaitOne(0) && pipe.IsConnected;
                 }
                 catch (NullReferenceException)
                 {
@@ -120,36 +123,52 @@ namespace Zalvazo.Multiplexer
         }
 
         /// <summary>
-        /// True when accepted, false when rejected, null when the service could not be asked.
+        /// True when accepted, false when rejected, null when the service could not be asked. The
+        /// answer is acknowledged and the service's closing of its registration pipe awaited, so
+        /// the next registration finds the service's next pipe; registrations of one process are
+        /// made one at a time.
         /// </summary>
         private bool? Register()
         {
-            bool? answer = null;
-            MultiPacketReader reader = new MultiPacketReader();
-            ManualResetEvent answered = new ManualResetEvent(false);
-            using (FullDuplexNamedPipe lobby = new FullDuplexNamedPipe(m_multiplexerName, (sender, e) =>
-                {
-                    if (e.Size == 0)
-                    {
-                        answered.Set();
-                        return;
-                    }
-                    foreach (MultiPacket packet in reader.Add(e.Data, e.Size))
-                    {
-                        answer = packet.Data.Count > 0 && packet.Data[0] == MultiplexerService.AcceptAnswer;
-                        answered.Set();
-                    }
-                }, false))
+            lock (s_registerLock)
             {
-                if (!lobby.Connect())
+                bool? answer = null;
+                MultiPacketReader reader = new MultiPacketReader();
+                ManualResetEvent answered = new ManualResetEvent(false);
+                ManualResetEvent closed = new ManualResetEvent(false);
+                byte[] registration = new MultiPacket(m_appId, 0, null).Serialize();
+                using (FullDuplexNamedPipe lobby = new FullDuplexNamedPipe(m_multiplexerName, (sender, e) =>
+                    {
+                        if (e.Size == 0)
+                        {
+                            answered.Set();
+                            closed.Set();
+                            return;
+                        }
+                        // Clients of several processes registering at once may get each other's
+                        // pipes: an answer for another app id is not taken, and the registration
+                        // is tried again.
+                        foreach (MultiPacket packet in reader.Add(e.Data, e.Size).Where(p => p.DestinationAppId == m_appId))
+                        {
+                            answer = packet.Data.Count > 0 && packet.Data[0] == MultiplexerService.AcceptAnswer;
+                            answered.Set();
+                        }
+                    }, false))
                 {
-                    return null;
+                    if (!lobby.Connect())
+                    {
+                        return null;
+                    }
+                    lobby.Read();
+                    lobby.Write(registration);
+                    if (answered.WaitOne(RegisterTimeoutMilliseconds) && answer != null)
+                    {
+                        lobby.Write(registration);
+                        closed.WaitOne(RegisterTimeoutMilliseconds);
+                    }
                 }
-                lobby.Read();
-                lobby.Write(new MultiPacket(m_appId, 0, null).Serialize());
-                answered.WaitOne(AnswerTimeoutMilliseconds);
+                return answer;
             }
-            return answer;
         }
 
         private void Event_Receive(object sender, DataEventArgs e)

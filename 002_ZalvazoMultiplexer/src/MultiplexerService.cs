@@ -68,12 +68,14 @@ namespace Zalvazo.Multiplexer
             {
                 MultiPacketReader reader = new MultiPacketReader();
                 MultiPacket registration = null;
+                int packets = 0;
                 AutoResetEvent received = new AutoResetEvent(false);
                 using (FullDuplexNamedPipe lobby = new FullDuplexNamedPipe(m_name, (sender, e) =>
                     {
                         foreach (MultiPacket packet in reader.Add(e.Data, e.Size))
                         {
                             registration = packet;
+                            packets++;
                         }
                         if (registration != null || e.Size == 0)
                         {
@@ -91,29 +93,38 @@ namespace Zalvazo.Multiplexer
                     if (registration != null)
                     {
                         ushort appId = registration.SourceAppId;
-                        bool accepted = Accept(appId, registration.Version);
-                        lobby.Write(new MultiPacket(0, appId, new byte[] { accepted ? AcceptAnswer : RejectAnswer }).Serialize());
-                        // The answer is read before the client closes its end.
+                        FullDuplexNamedPipe accepted = Accept(appId, registration.Version);
+                        lobby.Write(new MultiPacket(0, appId, new byte[] { accepted != null ? AcceptAnswer : RejectAnswer }).Serialize());
+                        // The client acknowledges the answer (or closes its end) before this
+                        // pipe closes for the next registration; a client that took no answer
+                        // registers again, so its acceptance is undone.
                         received.WaitOne(5000);
+                        if (accepted != null && packets < 2)
+                        {
+                            RemoveClient(appId, accepted);
+                        }
                     }
                 }
             }
         }
 
-        private bool Accept(ushort appId, MultiPacket.PacketVersion version)
+        /// <summary>
+        /// The pipe made for the client, or null when its app id is already connected.
+        /// </summary>
+        private FullDuplexNamedPipe Accept(ushort appId, MultiPacket.PacketVersion version)
         {
             lock (m_clients)
             {
                 if (m_clients.ContainsKey(appId))
                 {
-                    return false;
+                    return null;
                 }
                 MultiPacketReader reader = new MultiPacketReader();
                 FullDuplexNamedPipe pipe = null;
                 pipe = new FullDuplexNamedPipe(m_name + "\\" + appId, (sender, e) => Event_ClientData(appId, pipe, reader, e), true);
                 if (!pipe.CreatePipes())
                 {
-                    return false;
+                    return null;
                 }
                 m_clients.Add(appId, new ClientDetails(appId, version, pipe));
                 Thread connect = new Thread(() =>
@@ -131,7 +142,7 @@ namespace Zalvazo.Multiplexer
                 });
                 connect.IsBackground = true;
                 connect.Start();
-                return true;
+                return pipe;
             }
         }
 

@@ -21,21 +21,21 @@ namespace BatteryCareUpdater
         private string pathUserFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\BatteryCare";
 
 
-        private string SIZ_URL = "https://files.updates.example/sizes.txt";
-        private string UP_URL = "https://files.updates.example/BatteryCareUpdater.exe";
-        private string BC_URL = "https://files.updates.example/BatteryCare.exe";
-        private string ZIP_URL = "https://files.updates.example/update.zip";
-        private string ZIP_INST_URL = "https://files.updates.example/SetupBatteryCare.zip";
-        private string AUX_URL = "https://files.updates.example/BatteryCareAux.exe";
-        private string CL_URL = "https://files.updates.example/Changelog.txt";
-        // Alt server url
-        private string SIZ_URL_ALT = "https://mirror.updates.example/files/sizes.txt";
-        private string UP_URL_ALT = "https://mirror.updates.example/files/BatteryCareUpdater.exe";
-        private string BC_URL_ALT = "https://mirror.updates.example/files/BatteryCare.exe";
-        private string ZIP_URL_ALT = "https://mirror.updates.example/files/update.zip";
-        private string ZIP_INST_URL_ALT = "https://mirror.updates.example/files/SetupBatteryCare.zip";
-        private string AUX_URL_ALT = "https://mirror.updates.example/files/BatteryCareAux.exe";
-        private string CL_URL_ALT = "https://mirror.updates.example/files/Changelog.txt";
+        private string SIZ_URL = Properties.Settings.Default.UpdateServer + "sizes.txt";
+        private string UP_URL = Properties.Settings.Default.UpdateServer + "BatteryCareUpdater.exe";
+        private string BC_URL = Properties.Settings.Default.UpdateServer + "BatteryCare.exe";
+        private string ZIP_URL = Properties.Settings.Default.UpdateServer + "update.zip";
+        private string ZIP_INST_URL = Properties.Settings.Default.UpdateServer + "SetupBatteryCare.zip";
+        private string AUX_URL = Properties.Settings.Default.UpdateServer + "BatteryCareAux.exe";
+        private string CL_URL = Properties.Settings.Default.UpdateServer + "Changelog.txt";
+        // Alt server url (both base addresses are settings, see App.config)
+        private string SIZ_URL_ALT = Properties.Settings.Default.MirrorServer + "sizes.txt";
+        private string UP_URL_ALT = Properties.Settings.Default.MirrorServer + "BatteryCareUpdater.exe";
+        private string BC_URL_ALT = Properties.Settings.Default.MirrorServer + "BatteryCare.exe";
+        private string ZIP_URL_ALT = Properties.Settings.Default.MirrorServer + "update.zip";
+        private string ZIP_INST_URL_ALT = Properties.Settings.Default.MirrorServer + "SetupBatteryCare.zip";
+        private string AUX_URL_ALT = Properties.Settings.Default.MirrorServer + "BatteryCareAux.exe";
+        private string CL_URL_ALT = Properties.Settings.Default.MirrorServer + "Changelog.txt";
 
         private Thread verificaT, t;
 

@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Net;
 using System.Windows.Forms;
+using BatteryCareUpdater;
 
 namespace BatteryCare
 {

@@ -12,5 +12,27 @@ namespace BatteryCareUpdater.Properties {
                 return defaultInstance;
             }
         }
+        
+        /// <summary>
+        ///   Base address of the update server's files (sizes.txt, update.zip, ...).
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://files.updates.example/")]
+        public string UpdateServer {
+            get {
+                return ((string)(this["UpdateServer"]));
+            }
+        }
+        
+        /// <summary>
+        ///   Base address of the mirror, asked when the update server does not answer.
+        /// </summary>
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("https://mirror.updates.example/files/")]
+        public string MirrorServer {
+            get {
+                return ((string)(this["MirrorServer"]));
+            }
+        }
     }
 }
