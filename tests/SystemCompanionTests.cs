@@ -131,17 +131,21 @@ namespace Tests
             Next("system.audio.sessions.register");
 
             Send("system.audio.sessions.volume {\"id\":1,\"volume\":30}");
-            Assert.True(MultiplexerFixture.WaitFor(() => MCAudio.Audio.Instance.MasterVolume == 30));
             JObject update = Next("system.audio.sessions.update");
             while (update["1"] == null) update = Next("system.audio.sessions.update");
             Assert.Equal(30, (int)update["1"]["Volume"]);
+            Next("system.audio.sessions.volume");
+            Assert.Equal(30, MCAudio.Audio.Instance.MasterVolume);
+            Assert.Equal(30, (int)Ask("system.audio.sessions.volume", "{\"id\":1}")["volume"]);
 
             Ask("system.audio.sessions.mute", "{\"id\":2,\"mute\":true}");
             Assert.True(MCAudio.Audio.Instance.MicrophoneMute);
             Assert.True((bool)Ask("system.audio.sessions.mute", "{\"id\":2}")["mute"]);
 
-            Send("system.audio.sessions.volume {\"id\":3,\"volume\":40}");
-            Assert.True(MultiplexerFixture.WaitFor(() => MCAudio.Audio.Instance.GetSessionList().Single().VolumePercent == 40));
+            Ask("system.audio.sessions.volume", "{\"id\":3,\"volume\":40}");
+            Assert.Equal(40, MCAudio.Audio.Instance.GetSessionList().Single().VolumePercent);
+            // A session's volume is read relative to the master volume, 30.
+            Assert.Equal(40f / 30f * 100f, (float)Ask("system.audio.sessions.volume", "{\"id\":3}")["volume"], 3);
             Ask("system.audio.sessions.mute", "{\"id\":3,\"mute\":true}");
             Assert.True((bool)Ask("system.audio.sessions.mute", "{\"id\":3}")["mute"]);
         }

@@ -304,7 +304,7 @@ namespace SentinelSystemControl.Audio
         /// <summary>
         /// Sets when "volume" parses, else returns a value. For an ordinary session the returned
         /// value is relative to master: 25 under master 50 gives 50. A master of 0 gives Infinity
-        /// or NaN. The reply is then cleared on every path.
+        /// or NaN.
         /// </summary>
         private void Volume(ref CompanionLib.DataDictionary data)
         {
@@ -376,11 +376,10 @@ namespace SentinelSystemControl.Audio
                     }
                 }
             }
-            data.Clear();
         }
 
         /// <summary>
-        /// Mirrors Volume for mute, but leaves the reply in the dictionary instead of clearing it.
+        /// Mirrors Volume for mute.
         /// </summary>
         private void Mute(ref CompanionLib.DataDictionary data)
         {
