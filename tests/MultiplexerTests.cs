@@ -98,7 +98,7 @@ namespace Tests
 
                 // Unplugging removes the endpoint.
                 Assert.Single(m_fixture.Service.Devices.GetEndpointList());
-                System.IO.File.Delete(System.IO.Path.Combine(DeviceList.FolderOf(MultiplexerBulk.InterfaceGuid), "device-test"));
+                System.IO.File.Delete(DeviceEntry.PathOf(MultiplexerBulk.InterfaceGuid, "device-test"));
                 Assert.True(MultiplexerFixture.WaitFor(() => m_fixture.Service.Devices.GetEndpointList().Count == 0));
             }
             finally

@@ -29,7 +29,7 @@ namespace DeviceConsole
             ushort deviceAppId = ushort.Parse(args[1]);
 
             // A device left plugged in by a console that was killed is unplugged first.
-            string entryPath = Path.Combine(DeviceList.FolderOf(MultiplexerBulk.InterfaceGuid), linkName);
+            string entryPath = DeviceEntry.PathOf(MultiplexerBulk.InterfaceGuid, linkName);
             if (File.Exists(entryPath))
             {
                 File.Delete(entryPath);

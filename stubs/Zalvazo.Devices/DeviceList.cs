@@ -141,10 +141,15 @@ namespace Zalvazo.Devices
     /// </summary>
     public static class DeviceEntry
     {
+        public static string PathOf(Guid interfaceGuid, string linkName)
+        {
+            return Path.Combine(DeviceList.FolderOf(interfaceGuid), linkName);
+        }
+
         public static Dictionary<string, string> Read(Guid interfaceGuid, string linkName)
         {
             var values = new Dictionary<string, string>();
-            string path = Path.Combine(DeviceList.FolderOf(interfaceGuid), linkName);
+            string path = PathOf(interfaceGuid, linkName);
             if (File.Exists(path))
             {
                 foreach (string line in File.ReadAllLines(path))
@@ -161,7 +166,7 @@ namespace Zalvazo.Devices
 
         public static void Write(Guid interfaceGuid, string linkName, Dictionary<string, string> values)
         {
-            string path = Path.Combine(DeviceList.FolderOf(interfaceGuid), linkName);
+            string path = PathOf(interfaceGuid, linkName);
             File.WriteAllLines(path, values.Select(kv => kv.Key + "=" + kv.Value).ToArray());
         }
 
