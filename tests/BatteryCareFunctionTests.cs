@@ -16,7 +16,7 @@ namespace Tests
     /// are the driver stand-in's settings.
     /// </summary>
     [Collection("Windows")]
-    public class BatteryCareFunctionTests
+    public class BatteryCareFunctionTests : IDisposable
     {
         private readonly string m_ecFile = Path.Combine(Path.GetTempPath(), "bcf-ec-" + Guid.NewGuid().ToString("N"));
 
@@ -32,6 +32,11 @@ namespace Tests
             DateManager.GetFilePath(out xml);
             System.IO.File.Delete(xml.Replace('\\', '/'));
             StringTable.LoadStringResource();
+        }
+
+        public void Dispose()
+        {
+            System.IO.File.Delete(m_ecFile);
         }
 
         private static T Control<T>(Form form, string name)
@@ -195,14 +200,19 @@ namespace Tests
         }
 
         [Fact]
-        public void DefaultShowsTheXmlDefaultToApply()
+        public void DefaultFromTheOffStateShowsTheXmlDefaultToApply()
         {
             WithWindow(Say(DialogResult.Yes), form =>
             {
-                Click(form, "radioButtonBCFSuperModo");
+                Click(form, "checkBoxBCFEnable");
                 Click(form, "buttonApply");
+                AssertWritten(0);
                 Click(form, "buttonDefaul");
                 Assert.True(Control<RadioButton>(form, "radioButtonBCFMode").Checked);
+                foreach (string mode in new[] { "radioButtonBCFMode", "radioButtonBCFSuperModo", "radioButtonBCFAdvanceMode" })
+                {
+                    Assert.True(Control<RadioButton>(form, mode).Enabled, mode);
+                }
                 Click(form, "buttonApply");
                 AssertWritten(int.Parse(XmlElement("Default")));
             });

@@ -1219,8 +1219,9 @@ namespace Sony.PELVOVAN.Utility.BCF
 			BCFReaderCommand bCFReaderCommand = new BCFReaderCommand();
 			bCFReaderCommand.Command = m_CSudLib.GetBCFMode();
 			DisplayBatterySet(bCFReaderCommand);
-			// Passing through BCF_MODE first resets the radio selection before the default state
-			// is applied.
+			// As at opening, BCF_ENABLED first enables the modes; passing through BCF_MODE then resets
+			// the radio selection before the default state is applied.
+			UpdateSettingStat(BCFState.BCF_ENABLED);
 			UpdateSettingStat(BCFState.BCF_MODE);
 			UpdateSettingStat(bCFState);
 		}
