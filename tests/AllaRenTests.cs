@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -47,13 +48,25 @@ namespace Tests
         public void McpFilesGoToTheServerAndComeBack()
         {
             string folder = Path.Combine(Path.GetTempPath(), "mcp-test-" + Guid.NewGuid().ToString("N"));
-            McpFileServer server = new McpFileServer(Path.Combine(folder, "server"));
-            server.Start();
-            Assert.True(MultiplexerFixture.WaitFor(() => server.Client.IsConnected));
+            // The server stand-in runs as its own program, as the README starts it.
+            var start = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
+                "\"" + typeof(McpFileServer).Assembly.Location + "\" \"" + Path.Combine(folder, "server") + "\"")
+                { UseShellExecute = false, RedirectStandardOutput = true };
+            Process server = Process.Start(start);
+            var probed = new BlockingCollection<MultiPacket>();
+            MultiplexerClient probe = MultiplexerFixture.Connect(307, probed);
             Mcp mcp = new Mcp(McpBase.MCP_CLIENT_APPID);
             Assert.True(MultiplexerFixture.WaitFor(() => mcp.IsConnected));
             try
             {
+                // A request for a missing file is answered with an error packet (id 3), asked
+                // until the server has connected.
+                Assert.True(MultiplexerFixture.WaitFor(() =>
+                {
+                    probe.Write(McpBase.MCP_SERVER_APPID, McpPacket(4, Encoding.UTF8.GetBytes("missing.bin")));
+                    MultiPacket answer;
+                    return probed.TryTake(out answer, 200) && BitConverter.ToUInt16(answer.Data.ToArray(), 0) == 3;
+                }));
                 string local = Path.Combine(folder, "local.bin");
                 byte[] content = Enumerable.Range(0, 9000).Select(i => (byte)(i * 7)).ToArray();
                 File.WriteAllBytes(local, content);
@@ -66,6 +79,7 @@ namespace Tests
                 Assert.True(MultiplexerFixture.WaitFor(() => File.Exists(Path.Combine(folder, "server", "copy.bin"))));
                 Assert.Equal(content, File.ReadAllBytes(Path.Combine(folder, "server", "copy.bin")));
 
+                // After the missing file, the server goes on serving.
                 string back = Path.Combine(folder, "back.bin");
                 mcp.GetFile("copy.bin", back);
                 Assert.True(MultiplexerFixture.WaitFor(() => File.Exists(back) && new FileInfo(back).Length == content.Length));
@@ -73,7 +87,12 @@ namespace Tests
             }
             finally
             {
-                server.Client.Close();
+                if (!server.HasExited)
+                {
+                    server.Kill();
+                }
+                probe.Close();
+                Directory.Delete(folder, true);
             }
         }
 

@@ -1,7 +1,7 @@
 // STAND-IN for the device-side MCP file server, the app that Mcp.SendFile, CopyFile and GetFile
 // address (McpBase.MCP_SERVER_APPID). Files live under one folder: a file sent to it is kept under
 // its given name, a COPY packet copies one file to another, and a REQUEST packet is answered by
-// sending the named file back to the asking app.
+// sending the named file back to the asking app, or an error packet when it has no such file.
 //
 //   mono McpServer.exe [folder]
 using System;
@@ -77,6 +77,13 @@ namespace McpServer
                 // Sent from another thread: the receive callback must not wait on its own link.
                 ThreadPool.QueueUserWorkItem(state =>
                 {
+                    if (!File.Exists(PathOf(name)))
+                    {
+                        // A missing file is answered with an error packet, which ends the asker's transfer.
+                        m_client.Write(asker, GetBytes(new MCPPacket { id = MCP_FLAG_ERR, data = utf8.GetBytes(name) }));
+                        Console.WriteLine("no file " + name + " for app " + asker);
+                        return;
+                    }
                     using (FileStream file = File.OpenRead(PathOf(name)))
                     {
                         m_sender.send(file, name, asker);
