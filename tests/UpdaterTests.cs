@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -33,7 +34,7 @@ namespace Tests
                 System.IO.File.Copy(file, Path.Combine(Program, Path.GetFileName(file)));
             }
             StandIn = Path.Combine(Path.GetDirectoryName(typeof(UpdaterInterface).Assembly.Location), "BatteryCare.exe");
-            System.IO.File.Copy(StandIn, Path.Combine(Program, "BatteryCare.exe"));
+            System.IO.File.Copy(StandIn, Path.Combine(Program, "BatteryCare.exe"), true);
             System.IO.File.WriteAllText(Path.Combine(Program, "Changelog.txt"), "old changelog");
         }
 
@@ -254,7 +255,7 @@ namespace Tests
     public class UpdaterCloseTests
     {
         [Fact]
-        public void TheCloseLabelAbortsTheUpdate()
+        public void TheWindowOpensAtTheBottomRightInItsLanguageAndItsCloseLabelAbortsTheUpdate()
         {
             // A server that takes the request for the sizes and never answers.
             TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
@@ -270,10 +271,14 @@ namespace Tests
             {
                 try
                 {
-                    UpdaterInterface updater = new UpdaterInterface("en-GB", false);
+                    UpdaterInterface updater = new UpdaterInterface("de-DE", false);
                     updater.Show();
                     Application.DoEvents();
                     Socket asked = silent.AcceptSocket();
+                    Rectangle area = Screen.PrimaryScreen.WorkingArea;
+                    Assert.Equal(new Point(area.Width - updater.Width - 5, area.Height - updater.Height), updater.Location);
+                    Label message = (Label)typeof(UpdaterInterface).GetField("labelMensagem", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updater);
+                    Assert.Equal("Server wird kontaktiert...", message.Text);
                     Label close = (Label)typeof(UpdaterInterface).GetField("labelClose", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updater);
                     typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(close, new object[] { EventArgs.Empty });
                     Assert.True(updater.IsDisposed);
