@@ -48,15 +48,15 @@ namespace Tests
         public void McpFilesGoToTheServerAndComeBack()
         {
             string folder = Path.Combine(Path.GetTempPath(), "mcp-test-" + Guid.NewGuid().ToString("N"));
+            var probed = new BlockingCollection<MultiPacket>();
+            MultiplexerClient probe = MultiplexerFixture.Connect(307, probed);
+            Mcp mcp = new Mcp(McpBase.MCP_CLIENT_APPID);
+            Assert.True(MultiplexerFixture.WaitFor(() => mcp.IsConnected));
             // The server stand-in runs as its own program, as the README starts it.
             var start = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
                 "\"" + typeof(McpFileServer).Assembly.Location + "\" \"" + Path.Combine(folder, "server") + "\"")
                 { UseShellExecute = false, RedirectStandardOutput = true };
             Process server = Process.Start(start);
-            var probed = new BlockingCollection<MultiPacket>();
-            MultiplexerClient probe = MultiplexerFixture.Connect(307, probed);
-            Mcp mcp = new Mcp(McpBase.MCP_CLIENT_APPID);
-            Assert.True(MultiplexerFixture.WaitFor(() => mcp.IsConnected));
             try
             {
                 // A request for a missing file is answered with an error packet (id 3), asked

@@ -79,9 +79,11 @@ namespace Zalvazo.Pipes
         {
             try
             {
-                // Only the name is given, so the stream uses the defaults of the library for
-                // server and direction.
-                PipeStreamInstance = new NamedPipeClientStream(pipeName);
+                // Local server, both directions, and asynchronous like the server end: reads and
+                // writes go through BeginRead and BeginWrite, and a pipe opened without it holds a
+                // pool thread for every pending read, so that a process with several clients
+                // runs out of pool threads.
+                PipeStreamInstance = new NamedPipeClientStream(".", pipeName, PipeDirection.InOut, PipeOptions.Asynchronous);
             }
             catch (System.IO.IOException ioe)
             {
