@@ -28,6 +28,7 @@ namespace Tests
         public void Dispose()
         {
             Service.Dispose();
+            Directory.Delete(DeviceFolder, true);
         }
 
         /// <summary>

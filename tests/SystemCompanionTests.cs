@@ -183,6 +183,7 @@ namespace Tests
             Environment.SetEnvironmentVariable("LAUNCH_MARKER", marker);
             Send("system.filesystem.executable.launch {\"name\":\"/usr/bin/touch\u263a%LAUNCH_MARKER%\"}");
             Assert.True(MultiplexerFixture.WaitFor(() => System.IO.File.Exists(marker)));
+            System.IO.File.Delete(marker);
         }
 
         [Fact]
@@ -205,6 +206,7 @@ namespace Tests
             JObject icon = Ask("system.filesystem.file.associatedicon", request);
             Assert.Equal("image/png", (string)icon["mime"]);
             Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, ((byte[])icon["data"]).Take(4).ToArray());
+            System.IO.File.Delete(file);
         }
 
         [Fact]
@@ -231,6 +233,7 @@ namespace Tests
             {
                 Assert.Equal(new Size(32, 16), png.Size);
             }
+            System.IO.File.Delete(picture);
         }
     }
 }

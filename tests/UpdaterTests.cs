@@ -159,13 +159,16 @@ namespace Tests
                 {
                     if (System.IO.File.ReadAllText(Path.Combine(process, "cmdline")).Contains(m_root))
                     {
-                        Process.GetProcessById(int.Parse(Path.GetFileName(process))).Kill();
+                        Process running = Process.GetProcessById(int.Parse(Path.GetFileName(process)));
+                        running.Kill();
+                        running.WaitForExit(5000);
                     }
                 }
                 catch (Exception)
                 {
                 }
             }
+            Directory.Delete(m_root, true);
         }
     }
 
@@ -248,6 +251,8 @@ namespace Tests
 
             Assert.Equal(new[] { "BatteryCare.exe" }, Directory.GetFiles(target).Select(Path.GetFileName).ToArray());
             Assert.True(System.IO.File.Exists(Path.Combine(target, "lang", "pt.txt")));
+            Directory.Delete(source, true);
+            Directory.Delete(target, true);
         }
     }
 
