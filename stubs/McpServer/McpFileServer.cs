@@ -73,18 +73,19 @@ namespace McpServer
             else if (packet.id == MCP_FLAG_REQUEST)
             {
                 string name = utf8.GetString(packet.data);
+                string path = PathOf(name);
                 ushort asker = e.Message.SourceAppId;
                 // Sent from another thread: the receive callback must not wait on its own link.
                 ThreadPool.QueueUserWorkItem(state =>
                 {
-                    if (!File.Exists(PathOf(name)))
+                    if (!File.Exists(path))
                     {
                         // A missing file is answered with an error packet, which ends the asker's transfer.
                         m_client.Write(asker, GetBytes(new MCPPacket { id = MCP_FLAG_ERR, data = utf8.GetBytes(name) }));
                         Console.WriteLine("no file " + name + " for app " + asker);
                         return;
                     }
-                    using (FileStream file = File.OpenRead(PathOf(name)))
+                    using (FileStream file = File.OpenRead(path))
                     {
                         m_sender.send(file, name, asker);
                     }
