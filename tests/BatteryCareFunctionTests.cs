@@ -219,6 +219,64 @@ namespace Tests
         }
 
         [Fact]
+        public void TickingTheBoxOverAStoredOffStateWithTheSameModeCanBeApplied()
+        {
+            new XmlData().BCFModeData = 0x10;
+            System.IO.File.WriteAllText(m_ecFile, "16\n");
+            WithWindow(Say(DialogResult.Yes), form =>
+            {
+                Click(form, "checkBoxBCFEnable");
+                Assert.True(Control<RadioButton>(form, "radioButtonBCFMode").Checked);
+                Assert.True(Control<Button>(form, "buttonApply").Enabled);
+                Click(form, "buttonApply");
+                AssertWritten(0x11);
+            });
+        }
+
+        [Fact]
+        public void AResumeWithANewBatteryShowsTheStoredMode()
+        {
+            new XmlData().BCFModeData = 0x21;
+            Environment.SetEnvironmentVariable("BCF_BATTERY_PRESENT", "0");
+            WithWindow(Say(DialogResult.Yes), form =>
+            {
+                Environment.SetEnvironmentVariable("BCF_BATTERY_PRESENT", "1");
+                // WM_POWERBROADCAST with PBT_APMRESUMESUSPEND, as the system sends it on waking.
+                object[] message = { Message.Create(form.Handle, 536, (IntPtr)7, IntPtr.Zero) };
+                typeof(FormSetting).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, message);
+                Assert.True(Control<CheckBox>(form, "checkBoxBCFEnable").Checked);
+                Assert.True(Control<RadioButton>(form, "radioButtonBCFSuperModo").Checked);
+                Assert.False(Control<Button>(form, "buttonApply").Enabled);
+            });
+        }
+
+        [Fact]
+        public void ARegistryKeyThatCannotBeCreatedIsReportedAsAFailedWrite()
+        {
+            // The key is missing and a file stands where its folder in Mono's registry store goes.
+            string store = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH")
+                ?? Path.Combine(Path.GetDirectoryName(System.Runtime.InteropServices.RuntimeEnvironment.SystemConfigurationFile), "..", "registry");
+            string blocked = Path.Combine(store, "LocalMachine", "software", "sony corporation");
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Sony Corporation", false);
+            Directory.CreateDirectory(Path.GetDirectoryName(blocked));
+            System.IO.File.WriteAllText(blocked, "");
+            try
+            {
+                var dialogs = WithWindow(Say(DialogResult.OK), form =>
+                {
+                    Click(form, "radioButtonBCFSuperModo");
+                    Click(form, "buttonApply");
+                    Assert.True(Control<Button>(form, "buttonApply").Enabled);
+                });
+                Assert.Equal(new[] { "MessageBoxForm" }, dialogs);
+            }
+            finally
+            {
+                System.IO.File.Delete(blocked);
+            }
+        }
+
+        [Fact]
         public void ClosingWithAnUnappliedChangeAsks()
         {
             var dialogs = WithWindow(Say(DialogResult.No), form =>

@@ -61,7 +61,14 @@ namespace Sony.PELVOVAN.Utility.BCF
             }
             if (key == null)
             {
-                key = Registry.LocalMachine.CreateSubKey(BCF_REG_PATH);
+                try
+                {
+                    key = Registry.LocalMachine.CreateSubKey(BCF_REG_PATH);
+                }
+                catch
+                {
+                    return false;
+                }
             }
             try
             {

@@ -466,7 +466,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 				if (process.Id != currentProcess.Id) 
 				{
 					if (Assembly.GetExecutingAssembly().
-						Location.Replace("/", "\\") == currentProcess.MainModule.FileName) 
+						Location.Replace("/", "\\") == process.MainModule.FileName) 
 					{
 						return process;
 					}
@@ -548,6 +548,8 @@ namespace Sony.PELVOVAN.Utility.BCF
 											UpdateSettingStat(ParseInfo(m_CurrentBCFCommand.Command));
 											ResetContro();
 											StartBatteryRead();
+											// As in Init, the listener opens after the state is written.
+											WinApi.OpenRegListen(this.Handle, @"SOFTWARE\Sony Corporation\Battery Care Function");
 										}
 									}    
 									UpdateIconView();
@@ -626,6 +628,8 @@ namespace Sony.PELVOVAN.Utility.BCF
 			else if(m_CurrentState == BCFState.BCF_BATTERY_NO_HAVE)
 			{
 				m_CurrentState = BCFState.BCF_ALL_DISTABLE;
+				// Started without a battery, the command was never read from the settings.
+				m_CurrentBCFCommand.Command = DateManager.GetRegBCFInfo();
 				UpdateSettingStat(BCFState.BCF_ENABLED);
 				UpdateSettingStat(ParseInfo(m_CurrentBCFCommand.Command));
 				ResetContro();
@@ -1003,11 +1007,12 @@ namespace Sony.PELVOVAN.Utility.BCF
 			m_ComBoxEnable = false;
 			comboBoxBCFAdvance.Text = m_BCFAdvanceVaule;
 			m_ComBoxEnable = true;
-			// Apply is enabled only when the form differs from m_CurrentBCFCommand: the mode
-			// differs, or both are ModeOther and the advanced level differs.
+			// Apply is enabled only when the form differs from m_CurrentBCFCommand: the enable flag
+			// or the mode differs, or both are ModeOther and the advanced level differs.
 			if(updateBCFState)
 			{
-				if(m_CurrentBCFCommand.ModeStatus == GetSetInfo().ModeStatus)
+				if(m_CurrentBCFCommand.Enable == GetSetInfo().Enable
+					&& m_CurrentBCFCommand.ModeStatus == GetSetInfo().ModeStatus)
 				{
 					if(BCFReaderCommand.BCFMode.ModeOther == GetSetInfo().ModeStatus)
 					{

@@ -30,7 +30,8 @@ namespace Sony.PELVOVAN.Utility.BCF
             }
 
             // フォルダパスの取得
-            string directoryName = m_fileName.Remove(m_fileName.Length - 29, 29);
+            // The short fallback name has no folder of its own: it lies in the current one.
+            string directoryName = m_fileName.Length > 29 ? m_fileName.Remove(m_fileName.Length - 29, 29) : ".";
             
             // フォルダが存在しなければ作成
             if(System.IO.Directory.Exists(directoryName) == false)
