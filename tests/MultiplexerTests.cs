@@ -136,6 +136,19 @@ namespace Tests
             Assert.Equal(4, read.DestinationAppId);
             Assert.Equal("second", read.ToString());
         }
+
+        [Fact]
+        public void PacketsReadFromEqualBytesAreEqualKeys()
+        {
+            byte[] serialized = new MultiPacket(1, 2, new byte[] { 10, 11, 12 }).Serialize();
+            MultiPacket first = new MultiPacket();
+            first.Deserialize(serialized);
+            MultiPacket second = new MultiPacket();
+            second.Deserialize(serialized);
+
+            Assert.Equal(first, second);
+            Assert.Contains(second, new HashSet<MultiPacket> { first });
+        }
     }
 
     public class EndPointTests
@@ -144,15 +157,22 @@ namespace Tests
         {
             public readonly BlockingCollection<byte[]> Written = new BlockingCollection<byte[]>();
 
-            public RecordingEndPoint() : base(1)
+            /// <summary>
+            /// The most bytes the device takes in one write.
+            /// </summary>
+            private readonly int m_takes;
+
+            public RecordingEndPoint(int takes = int.MaxValue) : base(1)
             {
+                m_takes = takes;
                 Start();
             }
 
             protected override int Write(byte[] data)
             {
-                Written.Add(data);
-                return data.Length;
+                int taken = Math.Min(m_takes, data.Length);
+                Written.Add(data.Take(taken).ToArray());
+                return taken;
             }
 
             protected override int Read()
@@ -179,6 +199,41 @@ namespace Tests
             endpoint.ResumeAppId(5);
             Assert.True(endpoint.Written.TryTake(out written, 5000));
             Assert.Equal(forPaused, written);
+            endpoint.Stop();
+        }
+
+        [Fact]
+        public void ADeviceThatTakesPartOfAWriteGetsTheRestAfterIt()
+        {
+            RecordingEndPoint endpoint = new RecordingEndPoint(5);
+            byte[] packet = new MultiPacket(1, 6, Encoding.UTF8.GetBytes("twenty-three characters")).Serialize();
+            endpoint.AddDataToWriteQueue(packet);
+
+            var written = new List<byte>();
+            byte[] part;
+            while (written.Count < packet.Length && endpoint.Written.TryTake(out part, 5000))
+            {
+                written.AddRange(part);
+            }
+            Assert.Equal(packet, written);
+            Assert.False(endpoint.Written.TryTake(out part, 300));
+            endpoint.Stop();
+        }
+
+        [Fact]
+        public void APacketOverTheBulkLimitGoesOutAloneAndThoseAfterItFollow()
+        {
+            RecordingEndPoint endpoint = new RecordingEndPoint();
+            byte[] large = new MultiPacket(1, 6, new byte[716740]).Serialize();
+            byte[] small = new MultiPacket(1, 6, new byte[] { 1 }).Serialize();
+            endpoint.AddDataToWriteQueue(large);
+            endpoint.AddDataToWriteQueue(small);
+
+            byte[] written;
+            Assert.True(endpoint.Written.TryTake(out written, 5000));
+            Assert.Equal(large, written);
+            Assert.True(endpoint.Written.TryTake(out written, 5000));
+            Assert.Equal(small, written);
             endpoint.Stop();
         }
     }

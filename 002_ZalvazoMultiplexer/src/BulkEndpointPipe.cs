@@ -30,8 +30,9 @@ namespace Zalvazo.Multiplexer
 
         private int bulkWriteSeq = 0;
 	/// <summary>
-	/// Connects lazily on first use. Returns the number of bytes sent, which includes the 5-byte
-	/// header and any pad byte, or 0 if connecting or sending fails.
+	/// Connects lazily on first use, on a new socket after a dropped connection. Returns the
+	/// number of bytes sent, which includes the 5-byte header and any pad byte, or 0 if
+	/// connecting or sending fails.
 	/// </summary>
 	protected override int Write (byte[] data)
 	{
@@ -39,6 +40,9 @@ namespace Zalvazo.Multiplexer
 	  if (!socket.Connected) {
               try
               {
+                  // A socket that was connected once cannot connect again.
+                  socket.Close();
+                  socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                   socket.Connect(remotePort);
               }
               catch (SocketException SocketError)
@@ -110,7 +114,9 @@ namespace Zalvazo.Multiplexer
               else
               {
                   PR("Echo Acknowledged.");
-                  if (-1 == retvalue)
+                  // A closed connection receives nothing: 0 bytes, or -1 once a stale leading 65
+                  // was stripped.
+                  if (retvalue <= 0)
                   {
                       m_errorCounter++;
                       PR("Thread_Read: NothingReceived");
@@ -119,6 +125,11 @@ namespace Zalvazo.Multiplexer
           // Stops once exactly five failures have been counted since the last successful read.
           if (m_errorCounter == 5) { Stop(); string Message = "Failed To read From socket:  " + m_errorCounter.ToString() + " times"; PR(Message);  }
 	  retvalue = 0;
+      }
+
+      public override void Dispose ()
+      {
+          socket.Close();
       }
         }
 
@@ -278,7 +289,9 @@ namespace Zalvazo.Multiplexer
                 {
                     length++;
                     m_avoidedByteBoundary = 0x01;
-                    sizeBytes = BitConverter.GetBytes((ushort)(m_size+1));
+                    sizeBytes = BitConverter.GetBytes((ushort)(brokenpacketSize+1));
+                    MakeShortLittleEndian(sizeBytes);
+                    objPacket = new byte [length];
                 }  
                 int currentOffset = 0;
 
@@ -328,7 +341,7 @@ namespace Zalvazo.Multiplexer
 
             /// <summary>
             /// An empty array yields an empty packet with null data. dataLength counts the header
-            /// too, so dataLength - 5 payload bytes are copied.
+            /// too, so the payload is the dataLength - 5 bytes after it.
             /// </summary>
             public bool Deserialize(byte[] serializedData, int dataLength)
             {
@@ -348,7 +361,7 @@ namespace Zalvazo.Multiplexer
                 // When dataLength is zero or less, m_data keeps whatever value it had before.
                 if (dataLength > 0)
                 {
-                    byte[] reportData = new byte[dataLength];
+                    byte[] reportData = new byte[dataLength - HeaderSize];
                     Array.Copy(serializedData, currentOffset, reportData, 0, dataLength - HeaderSize);
                     m_data = new System.Collections.ObjectModel.Collection<byte>(reportData);
                 }

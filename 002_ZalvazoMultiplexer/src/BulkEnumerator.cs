@@ -39,6 +39,7 @@ namespace Zalvazo.Multiplexer
         public void Dispose()
         {
             this.Stop();
+            SystemEvents.PowerModeChanged -= Event_SystemEvents_PowerModeChanged;
         }
 
         /// <summary>
@@ -184,15 +185,15 @@ namespace Zalvazo.Multiplexer
             }
         }
 
-        /// <summary>
-        /// Reads the dictionary without the device lock, unlike the other lookups.
-        /// </summary>
         public EndPoint GetEndPoint(ushort id)
         {
             EndPoint theDevice = null;
-            if (m_bulkDevices.ContainsKey(id) == true)
+            lock (m_lockBulkDevices)
             {
-                theDevice = m_bulkDevices[id];
+                if (m_bulkDevices.ContainsKey(id) == true)
+                {
+                    theDevice = m_bulkDevices[id];
+                }
             }
             return theDevice;
         }
@@ -227,11 +228,16 @@ namespace Zalvazo.Multiplexer
         private void Event_OnBulkPipeAdded(object sender, DeviceChangeEventArgs e)
         {
             // The new endpoint already runs before it is added to the dictionary and before
-            // listeners are told of it.
-            BulkEndPoint endpoint = new BulkEndPoint(AutoGenerateId(), e.Device.LinkName);
-            endpoint.RecieveData += Event_BulkEndpoint_RecieveData;
+            // listeners are told of it. Its id is taken and added under one lock, so two devices
+            // added at once cannot get the same id.
+            BulkEndPoint endpoint;
+            lock (m_lockBulkDevices)
+            {
+                endpoint = new BulkEndPoint(AutoGenerateId(), e.Device.LinkName);
+                endpoint.RecieveData += Event_BulkEndpoint_RecieveData;
 
-            m_bulkDevices.Add(endpoint.Id, endpoint);
+                m_bulkDevices.Add(endpoint.Id, endpoint);
+            }
 
             if (EndPointAdded != null)
             {

@@ -93,7 +93,7 @@ namespace Zalvazo.Multiplexer
             // Trailing bytes beyond a multiple of 4 are ignored in the count.
             int items = serialized.Length / 4;
             uint[] deserializedDevice = new uint[items];
-            Buffer.BlockCopy(serialized, 0, deserializedDevice, 0, serialized.Length);
+            Buffer.BlockCopy(serialized, 0, deserializedDevice, 0, items * 4);
 
             for (int i = 0; i < deserializedDevice.Length; i++)
             {

@@ -116,8 +116,14 @@ namespace Zalvazo.Multiplexer
             m_readSignalThreadToRun.Set();
             m_writeSignalThreadToRun.Set();
 
-            m_readPackets.Clear();
-            m_writePackets.Clear();
+            lock (m_readQueueLock)
+            {
+                m_readPackets.Clear();
+            }
+            lock (m_writeQueueLock)
+            {
+                m_writePackets.Clear();
+            }
         }
         #endregion
 
@@ -186,7 +192,11 @@ namespace Zalvazo.Multiplexer
                 }
 
                 m_pausedTransmissions.Clear();
-                m_pausedTransmissions = pausedTransmissionsFiltered;
+                // Refilled in place: the dictionary is also its own lock, so it is never swapped.
+                foreach (KeyValuePair<ushort, Queue<byte[]>> kvp in pausedTransmissionsFiltered)
+                {
+                    m_pausedTransmissions.Add(kvp.Key, kvp.Value);
+                }
             }
         }
 
@@ -251,8 +261,8 @@ namespace Zalvazo.Multiplexer
                                 // When the next packet would overflow, it stays queued and is sent
                                 // as the first item of the next buffer. For example with 700000
                                 // bytes merged, a 20000 byte packet waits since 720000 exceeds
-                                // 716736.
-                                if ((bytesToWrite + dataToWrite.Length) > MAX_BULK_PACKET_SIZE)
+                                // 716736. A packet larger than the limit goes out alone.
+                                if (bytesToWrite > 0 && (bytesToWrite + dataToWrite.Length) > MAX_BULK_PACKET_SIZE)
                                 {
                                     break;
                                 }
@@ -260,13 +270,18 @@ namespace Zalvazo.Multiplexer
                                 combinedPacketStream.Write(dataToWrite, 0, dataToWrite.Length);
                                 // Removed only after copying, so a packet left out by the size
                                 // check is not lost.
-                                DeleteDataFromPausedQueue(destinationAppId);
+                                DeleteDataFromPausedQueue(destinationAppId, dataToWrite);
                                 bytesToWrite += dataToWrite.Length;
                             }
                             else if ( m_writePackets.Count > 0)
                             {
                                 lock (m_writeQueueLock)
                                 {
+                                    // Stop may have cleared the queue since the count was read.
+                                    if (m_writePackets.Count == 0)
+                                    {
+                                        break;
+                                    }
                                     dataToWrite = m_writePackets.Peek();
 
                                     // Packets for a paused destination are moved to the held queue
@@ -275,7 +290,7 @@ namespace Zalvazo.Multiplexer
                                     packetSendable = IsDataSendable(dataToWrite, out destinationAppId);
                                     if (packetSendable == true)
                                     {
-                                        if ((bytesToWrite + dataToWrite.Length) > MAX_BULK_PACKET_SIZE)
+                                        if (bytesToWrite > 0 && (bytesToWrite + dataToWrite.Length) > MAX_BULK_PACKET_SIZE)
                                         {
                                             break;
                                         }
@@ -308,7 +323,6 @@ namespace Zalvazo.Multiplexer
                             // pause before the next one.
                             while ((Run) && (buffer.Length != returnBytesWritten))
                             {
-                                returnBytesWritten = Write(buffer);
                                 if (returnBytesWritten == -1)
                                 {
                                     // Give the device a moment before retrying.
@@ -316,9 +330,12 @@ namespace Zalvazo.Multiplexer
                                 }
                                 else
                                 {
-                                    // Only part of the buffer was written: move the unsent bytes to the front of the buffer.
-                                    Array.ConstrainedCopy(buffer, returnBytesWritten, buffer, 0, buffer.Length - returnBytesWritten);
+                                    // Only part of the buffer was written: the unsent bytes are all that is left to write.
+                                    byte[] unsent = new byte[buffer.Length - returnBytesWritten];
+                                    Array.ConstrainedCopy(buffer, returnBytesWritten, unsent, 0, unsent.Length);
+                                    buffer = unsent;
                                 }
+                                returnBytesWritten = Write(buffer);
                             }
                         }
                     }
@@ -391,13 +408,14 @@ namespace Zalvazo.Multiplexer
             return returnData;
         }
 
-        private void DeleteDataFromPausedQueue(ushort appId)
+        private void DeleteDataFromPausedQueue(ushort appId, byte[] data)
         {
             lock (m_pausedTransmissions)
             {
                 if (m_pausedTransmissions.ContainsKey(appId) == true)
                 {
-                    if (m_pausedTransmissions[appId].Count > 0)
+                    // Only the packet that was peeked: a clear in between may have removed it.
+                    if (m_pausedTransmissions[appId].Count > 0 && m_pausedTransmissions[appId].Peek() == data)
                     {
                         m_pausedTransmissions[appId].Dequeue();
                     }
@@ -424,6 +442,10 @@ namespace Zalvazo.Multiplexer
                 {
                     lock (m_readQueueLock)
                     {
+                        if (m_readPackets.Count == 0)
+                        {
+                            break;
+                        }
                         Pipes.DataEventArgs e = m_readPackets.Dequeue();
                         if (RecieveData != null)
                         {

@@ -209,9 +209,9 @@ namespace Zalvazo.Multiplexer
 		{
 			if(data == null)
 			{
-				// A null argument sets the size to zero but leaves any earlier PacketData in
-				// place; Serialize writes no payload when DataSize is zero.
+				// A null argument sets the size to zero and drops any earlier PacketData.
 				data = new byte[] {};
+				PacketData = null;
 				m_packetHeader.DataSize = 0;
 			}
 			else
@@ -349,6 +349,8 @@ namespace Zalvazo.Multiplexer
 			Array.Copy(serializedData, index, data, 0, m_packetHeader.DataSize);
 
 			PacketData = new Collection<byte>(data);
+			// The hash follows the payload, as in LoadData, so equal packets hash alike.
+			HashCode = GenerateHashCode();
 
 			return (uint)(index + m_packetHeader.DataSize);
 			
