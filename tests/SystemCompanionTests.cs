@@ -100,6 +100,10 @@ namespace Tests
         {
             var atApp7 = new BlockingCollection<MultiPacket>();
             MultiplexerClient app7 = MultiplexerFixture.Connect(7, atApp7);
+            // A zone away from UTC, so that local and universal time differ.
+            string zone = Environment.GetEnvironmentVariable("TZ");
+            Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+            TimeZoneInfo.ClearCachedData();
             try
             {
                 JObject get = Ask("system.information.datetime.get", "{}");
@@ -107,7 +111,8 @@ namespace Tests
                 Assert.StartsWith(now.Year + "." + now.Month + "." + now.Day + "-", (string)get["DateTime"]["CurrentDateTime"]);
 
                 JObject utc = Ask("system.information.datetime.getutc", "{}");
-                Assert.InRange(long.Parse((string)utc["UTC"]), now.AddMinutes(-1).Ticks, now.AddMinutes(1).Ticks);
+                DateTime utcNow = DateTime.UtcNow;
+                Assert.InRange(long.Parse((string)utc["UTC"]), utcNow.AddMinutes(-1).Ticks, utcNow.AddMinutes(1).Ticks);
                 TimeSpan offset = TimeZoneInfo.Local.GetUtcOffset(now);
                 Assert.Equal(offset.Hours.ToString("00") + ":" + Math.Abs(offset.Minutes).ToString("00"), (string)utc["TimeZone"]);
 
@@ -117,6 +122,8 @@ namespace Tests
             }
             finally
             {
+                Environment.SetEnvironmentVariable("TZ", zone);
+                TimeZoneInfo.ClearCachedData();
                 app7.Close();
             }
         }
@@ -169,6 +176,8 @@ namespace Tests
             Assert.Equal("145,0,187", DeviceEntry.Read(TorontoDevice.InterfaceGuid, "kb2")["vendor"]);
 
             Assert.Equal("kb2", (string)Ask("system.devices.toronto.getdevice", "{\"device\":\"kb2\"}")["device"]["kb2"]["LinkName"]);
+            // A device that is no name finds nothing.
+            Assert.Empty((JObject)Ask("system.devices.toronto.getdevice", "{\"device\":5}")["device"]);
 
             System.IO.File.Delete(kb2);
             JObject removed = Next("system.devices.toronto.notify");
@@ -180,8 +189,10 @@ namespace Tests
         public void ExecutableLaunchExpandsVariablesAndPassesArguments()
         {
             string marker = Path.Combine(Path.GetTempPath(), "launched-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("LAUNCH_MARKER", marker);
-            Send("system.filesystem.executable.launch {\"name\":\"/usr/bin/touch\u263a%LAUNCH_MARKER%\"}");
+            // The first value is shorter than its variable's name.
+            Environment.SetEnvironmentVariable("LAUNCH_MARKER_FOLDER", Path.GetDirectoryName(marker));
+            Environment.SetEnvironmentVariable("LAUNCH_MARKER", Path.GetFileName(marker));
+            Send("system.filesystem.executable.launch {\"name\":\"/usr/bin/touch\u263a%LAUNCH_MARKER_FOLDER%/%LAUNCH_MARKER%\"}");
             Assert.True(MultiplexerFixture.WaitFor(() => System.IO.File.Exists(marker)));
             System.IO.File.Delete(marker);
         }
@@ -217,6 +228,8 @@ namespace Tests
             {
                 bitmap.Save(picture, System.Drawing.Imaging.ImageFormat.Png);
             }
+            // A request without its size gets no reply and does not stop the next one.
+            Send("system.filesystem.image.getpngofdimensions {\"name\":\"" + picture + "\"}");
             Send("system.filesystem.image.getpngofdimensions {\"name\":\"" + picture + "\",\"width\":32,\"height\":32}");
 
             MultiPacket packet;
@@ -233,6 +246,8 @@ namespace Tests
             {
                 Assert.Equal(new Size(32, 16), png.Size);
             }
+            // The reply ends with the PNG's end chunk.
+            Assert.Equal(new byte[] { 0xAE, 0x42, 0x60, 0x82 }, data.Skip(data.Length - 4).ToArray());
             System.IO.File.Delete(picture);
         }
     }

@@ -239,6 +239,13 @@ namespace SentinelSystemControl.Audio
                         catch (Exception)
                         {
                         }
+                        finally
+                        {
+                            if (proc != null)
+                            {
+                                proc.Dispose();
+                            }
+                        }
 
                         if (!active.ContainsKey(s.Id))
                         {
@@ -257,7 +264,10 @@ namespace SentinelSystemControl.Audio
                             {
                                 try
                                 {
-                                    ss.session.IconPath = Process.GetProcessById((int)s.Session.ProcessID).MainModule.FileName;
+                                    using (Process owner = Process.GetProcessById((int)s.Session.ProcessID))
+                                    {
+                                        ss.session.IconPath = owner.MainModule.FileName;
+                                    }
                                 }
                                 catch
                                 {

@@ -68,7 +68,7 @@ namespace SentinelSystemControl.Device
             if (data.TryGetValue(DEVICE_KEY, out search))
             {
                 Zalvazo.Devices.Device device;
-                if (m_List.Devices.ToDictionary(LinkName, Identity).TryGetValue(search as string, out device))
+                if (search is string && m_List.Devices.ToDictionary(LinkName, Identity).TryGetValue((string)search, out device))
                 {
                     var t = new TorontoDevice(device.LinkName);
                     outData.Add(device.LinkName, device);
@@ -90,7 +90,7 @@ namespace SentinelSystemControl.Device
             if ((data.TryGetValue(DEVICE_KEY, out search)) && (data.TryGetValue(PROFILE_KEY, out profile)))
             {
                 Zalvazo.Devices.Device device;
-                if (m_List.Devices.ToDictionary(LinkName, Identity).TryGetValue(search as string, out device))
+                if (search is string && m_List.Devices.ToDictionary(LinkName, Identity).TryGetValue((string)search, out device))
                 {
                     var t = new TorontoDevice(device.LinkName);
                     try

@@ -112,6 +112,8 @@ namespace SentinelSystemControl.File
                         if (String.Compare(secretStr, converted) != 0)
                         {
                             input = input.Replace(ss + secretStr + ss, converted);
+                            // The scan goes on after the value, in the new string.
+                            currpos = start - 1 + converted.Length;
                         }
                     }
                 }

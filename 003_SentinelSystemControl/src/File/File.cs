@@ -99,7 +99,9 @@ namespace SentinelSystemControl.File
                 Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(filename);
                 System.Drawing.Image image = icon.ToBitmap();
                 image.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
-                byte[] bytes = memStream.GetBuffer();
+                image.Dispose();
+                icon.Dispose();
+                byte[] bytes = memStream.ToArray();
 
                 data.Add("mime", "image/png");
                 data.Add("charset", "utf-8");

@@ -251,6 +251,8 @@ namespace SentinelSystemControl.File
                 string file = res[0].Substring(1);
                 int index = int.Parse(res[1]);
                 uint ii = ExtractIconEx(file, index, addressWrapper, addressWrappper2, 1);
+                // Only the large icon is used.
+                Win32.DestroyIcon(addressWrappper2[0]);
 
                 icon = Icon.FromHandle(addressWrapper[0]);
             }
@@ -262,6 +264,8 @@ namespace SentinelSystemControl.File
                 SHFILEINFO shinfo = new SHFILEINFO();
                 shinfo = new SHFILEINFO();
                 Win32.SHGetFileInfo(fileName, 0, ref shinfo, (uint)Marshal.SizeOf(shinfo), 0x100);
+                // Only the index is needed: the jumbo icon comes from the image list.
+                Win32.DestroyIcon(shinfo.hIcon);
                 if (Win32.SHGetImageList(Win32.SHIL_JUMBO, ref Win32.ImageListGuid, out iml) != Win32.S_OK)
                     return icon;
 
@@ -270,7 +274,7 @@ namespace SentinelSystemControl.File
 
                 try
                 {
-                    icon = Icon.FromHandle(shinfo.hIcon);
+                    icon = Icon.FromHandle(hImgSmall);
                 }
                 catch (System.Exception e) { }
             }
@@ -288,10 +292,14 @@ namespace SentinelSystemControl.File
             {
                 try
                 {
-                    System.Drawing.Image image = System.Drawing.Image.FromFile(fileName);
-                    bitmap = new Bitmap(fileName);
+                    // A copy of the loaded image, so the file is not held open.
+                    using (System.Drawing.Image image = System.Drawing.Image.FromFile(fileName))
+                    {
+                        bitmap = new Bitmap(image);
+                    }
                 }
                 catch (System.Exception e) { }
+                DestroyIcon(icon);
             }
             else if (icon != null)
             {
@@ -307,7 +315,10 @@ namespace SentinelSystemControl.File
                 size.Width = (int)(bitmap.Width * ratio);
                 size.Height = (int)(bitmap.Height * ratio);
 
-                bitmap = new Bitmap((System.Drawing.Image)bitmap, size);
+                using (Bitmap original = bitmap)
+                {
+                    bitmap = new Bitmap((System.Drawing.Image)original, size);
+                }
             }
 
             return bitmap;

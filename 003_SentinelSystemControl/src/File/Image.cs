@@ -38,7 +38,7 @@ namespace SentinelSystemControl.File
 
                 data["name"] = targetFile;
 
-				if (targetFile[0] == '@' || System.IO.File.Exists(targetFile))
+				if (targetFile.StartsWith("@") || System.IO.File.Exists(targetFile))
 				{
 					ParameterizedThreadStart startInfo = new ParameterizedThreadStart(Thread_GetFileBitmap);
 
@@ -99,37 +99,46 @@ namespace SentinelSystemControl.File
             Thread.CurrentThread.Name = "Thread: " + name;
             ThreadSync.Instance.ThreadWait.WaitOne();
 
-            if (!String.IsNullOrEmpty(name))
+            // A request that fails (no width, say) gets no reply, and the next one still runs.
+            try
             {
-				int width = (int)((long)data["width"]);
-				int height = (int)((long)data["height"]);
-
-                Bitmap png = FileIcon.GetFileBitmap(name, new System.Drawing.Size(width, height));
-
-                if (png != null)
+                if (!String.IsNullOrEmpty(name))
                 {
-					MemoryStream stream = new MemoryStream();
-					StreamWriter writer = new StreamWriter(stream);
-                    writer.AutoFlush = true;
+					int width = (int)((long)data["width"]);
+					int height = (int)((long)data["height"]);
 
-                    writer.Write("IMG");
-                    stream.WriteByte(0);
-					writer.Write(originalName);
-					stream.WriteByte(0);
-					writer.Write(png.Width);
-                    stream.WriteByte(0);
-                    writer.Write(png.Height);
-                    stream.WriteByte(0);
+                    Bitmap png = FileIcon.GetFileBitmap(name, new System.Drawing.Size(width, height));
 
-                    png.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                    if (png != null)
+                    {
+						MemoryStream stream = new MemoryStream();
+						StreamWriter writer = new StreamWriter(stream);
+                        writer.AutoFlush = true;
+
+                        writer.Write("IMG");
+                        stream.WriteByte(0);
+						writer.Write(originalName);
+						stream.WriteByte(0);
+						writer.Write(png.Width);
+                        stream.WriteByte(0);
+                        writer.Write(png.Height);
+                        stream.WriteByte(0);
+
+                        png.Save(stream, System.Drawing.Imaging.ImageFormat.Png);
+                        png.Dispose();
 					
-					ushort appId = (ushort)data["appId"];
-					m_Client.Write(appId, stream.GetBuffer());
+						ushort appId = (ushort)data["appId"];
+						m_Client.Write(appId, stream.ToArray());
+                    }
                 }
             }
-
-
-            ThreadSync.Instance.ThreadWait.Set();
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                ThreadSync.Instance.ThreadWait.Set();
+            }
         }
 
         private string ExpandEnviromentVars(string input)
@@ -184,6 +193,8 @@ namespace SentinelSystemControl.File
                         if (String.Compare(secretStr, converted) != 0)
                         {
                             input = input.Replace(ss + secretStr + ss, converted);
+                            // The scan goes on after the value, in the new string.
+                            currpos = start - 1 + converted.Length;
                         }
                     }
                 }

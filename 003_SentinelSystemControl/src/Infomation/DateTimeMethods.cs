@@ -80,7 +80,7 @@ namespace SentinelSystemControl.Infomation
             {
 
                 //get the current time in Ticks
-                long UTC = DateTime.Now.Ticks;
+                long UTC = DateTime.UtcNow.Ticks;
 
                 //calc the time zone
                 DateTime currDateTime = DateTime.Now;
