@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using AllaRen;
 using McpServer;
@@ -42,6 +43,12 @@ namespace Tests
             sender.SendStream(new MemoryStream(data));
 
             Assert.Equal(data, Next(atReceiver));
+
+            // The next id, 768, is 3 once byte-swapped: the flag of an error packet.
+            object mcpSender = typeof(McpStream).GetField("m_Sender", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sender);
+            typeof(McpBase).GetField("startTansactionId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(mcpSender, (ushort)757);
+            sender.SendStream(new MemoryStream(data));
+            Assert.Equal(data, Next(atReceiver));
         }
 
         [Fact]
@@ -52,6 +59,14 @@ namespace Tests
             MultiplexerClient probe = MultiplexerFixture.Connect(307, probed);
             Mcp mcp = new Mcp(McpBase.MCP_CLIENT_APPID);
             Assert.True(MultiplexerFixture.WaitFor(() => mcp.IsConnected));
+            // Before the server runs, its app id sees what a copy asks for: two NUL-terminated names.
+            var atServer = new BlockingCollection<MultiPacket>();
+            MultiplexerClient serverAppId = MultiplexerFixture.Connect(McpBase.MCP_SERVER_APPID, atServer);
+            mcp.CopyFile("a", "b");
+            MultiPacket copy;
+            Assert.True(atServer.TryTake(out copy, 10000));
+            Assert.Equal(McpPacket(2, Encoding.UTF8.GetBytes("a\0b\0")), copy.Data.ToArray());
+            serverAppId.Close();
             // The server stand-in runs as its own program, as the README starts it.
             var start = new ProcessStartInfo(Process.GetCurrentProcess().MainModule.FileName,
                 "\"" + typeof(McpFileServer).Assembly.Location + "\" \"" + Path.Combine(folder, "server") + "\"")
@@ -83,6 +98,12 @@ namespace Tests
                 string back = Path.Combine(folder, "back.bin");
                 mcp.GetFile("copy.bin", back);
                 Assert.True(MultiplexerFixture.WaitFor(() => File.Exists(back) && new FileInfo(back).Length == content.Length));
+                Assert.Equal(content, File.ReadAllBytes(back));
+
+                // A later stream to the client leaves the fetched file alone.
+                probe.Write(McpBase.MCP_CLIENT_APPID, NewTransfer(900, 5));
+                probe.Write(McpBase.MCP_CLIENT_APPID, McpPacket(900, Encoding.UTF8.GetBytes("other")));
+                System.Threading.Thread.Sleep(1000);
                 Assert.Equal(content, File.ReadAllBytes(back));
             }
             finally
@@ -120,6 +141,8 @@ namespace Tests
 
             server.Close();
             Assert.True(MultiplexerFixture.WaitFor(() => disconnected));
+            Assert.False(raw.send(Encoding.UTF8.GetBytes("after the close")));
+            raw.close();
             listener.Stop();
         }
 

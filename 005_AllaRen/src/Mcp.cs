@@ -208,8 +208,14 @@ namespace AllaRen
         {
             // send writes every chunk before it returns, so the file can be closed right after.
             FileStream fs = new FileStream(sourceFilename, FileMode.Open);
-            m_Sender.send(fs, destinationLocation, MCP_SERVER_APPID);
-            fs.Close();
+            try
+            {
+                m_Sender.send(fs, destinationLocation, MCP_SERVER_APPID);
+            }
+            finally
+            {
+                fs.Close();
+            }
         }
 
         /// <summary>
@@ -236,7 +242,7 @@ namespace AllaRen
             ms.Write(destData, 0, destData.Length);
             ms.WriteByte(0);
 
-            p.data = ms.GetBuffer();
+            p.data = ms.ToArray();
 
 
             client.Write(MCP_SERVER_APPID, GetBytes(p));
@@ -420,14 +426,21 @@ namespace AllaRen
                             // the announced size.
                             if (pair.description.size == (ulong)pair.ms.Length)
                             {
-                                // m_destinationFile stays set after a completion, so every later
-                                // completed stream is also written to that path.
+                                // The file asked for by GetFile is written once; later streams
+                                // are only raised.
                                 if (m_destinationFile != null)
                                 {
                                     StreamWriter output = new StreamWriter(m_destinationFile);
-                                    // WriteTo writes the whole buffer regardless of its Position.
-                                    pair.ms.WriteTo(output.BaseStream);
-                                    output.Close();
+                                    m_destinationFile = null;
+                                    try
+                                    {
+                                        // WriteTo writes the whole buffer regardless of its Position.
+                                        pair.ms.WriteTo(output.BaseStream);
+                                    }
+                                    finally
+                                    {
+                                        output.Close();
+                                    }
                                 }
 
                                 StreamCompleteEventArgs args = new StreamCompleteEventArgs(pair.ms, pair.description.transactionId, pair.description);
@@ -543,8 +556,12 @@ namespace AllaRen
              
              // The id is byte-swapped through Int16 without changing its bits. The same swapped
              // value is returned and used as the data packet id, so both match on the receiver.
-             // For example, 0x0105 becomes 0x0501.
-             description.transactionId = ((ushort)System.Net.IPAddress.HostToNetworkOrder((Int16)NewTransactionId));
+             // For example, 0x0105 becomes 0x0501. An id that would fall on a flag is skipped.
+             do
+             {
+                 description.transactionId = ((ushort)System.Net.IPAddress.HostToNetworkOrder((Int16)NewTransactionId));
+             }
+             while (description.transactionId <= MCP_TRANSACTIONID_BASE);
 
              MCPPacket packet = new MCPPacket();
              packet.id = MCP_FLAG_NEW;
@@ -639,8 +656,9 @@ namespace AllaRen
 
         public bool send(byte[] data)
         {
-            // Returns false and sends nothing when the socket is not connected.
-            bool socket_connected = m_sock.Connected;
+            // Returns false and sends nothing when the socket is not connected, or was dropped
+            // when the peer closed it.
+            bool socket_connected = m_sock != null && m_sock.Connected;
             if( socket_connected )
             {
                 m_sock.Send(data);
@@ -651,7 +669,10 @@ namespace AllaRen
         public void close()
         {
             m_run = false;
-            m_sock.Close();
+            if (m_sock != null)
+            {
+                m_sock.Close();
+            }
             m_RecieveThread.Abort();
         }
 
@@ -727,6 +748,7 @@ namespace AllaRen
 
             // Reached on peer shutdown or on any socket exception.
             m_sock.Disconnect(false);
+            m_sock.Close();
             m_sock = null;
 
             if (Disconnected != null)
