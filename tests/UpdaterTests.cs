@@ -218,19 +218,26 @@ namespace Tests
         }
 
         [Theory]
-        [InlineData(true, 1, "File size differ")]
-        [InlineData(false, 0, "Abort Update Method")]
-        public void AFailedUpdateIsLoggedAndTheMainProgramRestarts(bool serve, int zipSizeError, string logged)
+        [InlineData(true, true, 1, "File size differ")]
+        [InlineData(false, true, 0, "Abort Update Method")]
+        [InlineData(true, false, 0, "Abort Update Method")]
+        public void AFailedUpdateIsLoggedAndTheMainProgramRestarts(bool serve, bool zipServed, int zipSizeError, string logged)
         {
             using (UpdaterRun run = new UpdaterRun())
             {
                 run.Publish(zipSizeError);
+                if (!zipServed)
+                {
+                    System.IO.File.Delete(Path.Combine(run.Served, "update.zip"));
+                }
                 run.PointAtServer(serve);
 
                 run.RunUpdater("pt-PT");
 
                 Assert.Contains(logged, run.Log);
                 Assert.Contains("Abort Update Method", run.Log);
+                // A download that failed is no size mismatch.
+                Assert.Equal(zipSizeError != 0, run.Log.Contains("File size differ"));
                 Assert.Equal("old changelog", System.IO.File.ReadAllText(Path.Combine(run.Program, "Changelog.txt")));
                 Assert.Equal(2, Count(run.Started, "BatteryCare.exe"));
             }

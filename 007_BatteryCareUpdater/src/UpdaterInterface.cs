@@ -327,6 +327,14 @@ namespace BatteryCareUpdater
             {
                 setLabelProgress("");
 
+                // A failed download leaves no file to check: the update ends there.
+                if (e.Error != null)
+                {
+                    verificaT.Abort();
+                    abortarUpdate();
+                    return;
+                }
+
                 dlsAcabados++;
                 Console.WriteLine("Acabei um download");
                 if (dlsAcabados == 1)
@@ -459,6 +467,11 @@ namespace BatteryCareUpdater
                 catch (Exception e)
                 {
                     Files.escreveLog("Abort update: " + e);
+                    // Releases the archive that the failed step left open.
+                    if (zipfile != null)
+                    {
+                        zipfile.Dispose();
+                    }
                     abortarUpdate();
                 }
             }
