@@ -60,6 +60,8 @@ namespace Zalvazo.Pipes
             catch (IOException ioe)
             {
                 PR(" CreatePipes: " + ioe.Message);
+                // A pipe made before the failure is closed, so a later try can take its name again.
+                Close();
                 result = false;
             }
 
@@ -83,8 +85,7 @@ namespace Zalvazo.Pipes
                 m_sendPipe.Connect();
             }
 
-            // CreatePipes leaves this null if the second constructor threw after the first
-            // succeeded.
+            // CreatePipes leaves both pipes null when either constructor throws.
             if(null == m_receivePipe)
             {
                 return false;
