@@ -549,7 +549,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 											ResetContro();
 											StartBatteryRead();
 											// As in Init, the listener opens after the state is written.
-											WinApi.OpenRegListen(this.Handle, @"SOFTWARE\Sony Corporation\Battery Care Function");
+											WinApi.OpenRegListen(this.Handle, DateManager.BCF_REG_PATH);
 										}
 									}    
 									UpdateIconView();
