@@ -30,7 +30,7 @@ namespace Zalvazo.Pipes
                 // marks the pair disconnected for good.
                 return m_sendPipe.IsConnected && 
                     m_receivePipe.IsConnected &&
-                    !m_recievedDisconnect;
+                    !m_receivedDisconnect;
             }
         }
 
@@ -45,16 +45,16 @@ namespace Zalvazo.Pipes
                 if (m_server)
                 {
                     m_receivePipe = new NamedServerPipe(m_pipeName + "\\Server",
-                        new EventHandler<DataEventArgs>(RecieveCallback));
+                        new EventHandler<DataEventArgs>(ReceiveCallback));
                     m_sendPipe = new NamedServerPipe(m_pipeName + "\\Client",
-                        new EventHandler<DataEventArgs>(RecieveCallback));
+                        new EventHandler<DataEventArgs>(ReceiveCallback));
                 }
                 else
                 {
                     m_receivePipe = new NamedClientPipe(m_pipeName + "\\Client",
-                        new EventHandler<DataEventArgs>(RecieveCallback));
+                        new EventHandler<DataEventArgs>(ReceiveCallback));
                     m_sendPipe = new NamedClientPipe(m_pipeName + "\\Server",
-                        new EventHandler<DataEventArgs>(RecieveCallback));
+                        new EventHandler<DataEventArgs>(ReceiveCallback));
                 }
             }
             catch (IOException ioe)
@@ -133,11 +133,11 @@ namespace Zalvazo.Pipes
         /// <summary>
         /// Both pipes route here; an empty message from the send pipe also counts as a disconnect.
         /// </summary>
-        private void RecieveCallback(object sender, DataEventArgs args)
+        private void ReceiveCallback(object sender, DataEventArgs args)
         {
             if(args.Size == 0)
             {
-                m_recievedDisconnect = true;
+                m_receivedDisconnect = true;
             }
              // Passes this object, not the inner pipe, as sender.
              m_receiveCallback(this, args);
@@ -153,6 +153,6 @@ namespace Zalvazo.Pipes
         private EventHandler<DataEventArgs> m_receiveCallback;
         private bool m_server;
         private string m_pipeName;
-        private bool m_recievedDisconnect = false;
+        private bool m_receivedDisconnect = false;
     }
 }

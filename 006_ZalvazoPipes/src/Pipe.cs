@@ -77,7 +77,7 @@ namespace Zalvazo.Pipes
             get
             {
                 bool b = false;
-                lock ((m_pipeStreamLock))
+                lock (m_pipeStreamLock)
                 {
                     if (m_pipeStream != null)
                     {
