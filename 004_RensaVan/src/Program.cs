@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Timers;
@@ -73,9 +72,9 @@ namespace RensaVan
             }
 
             McpStream stream = new McpStream(AppID, DestinationAppID);
-            stream.StreamComplete += new EventHandler(DataRecieve);
+            stream.StreamComplete += new EventHandler(DataReceive);
             stream.Connected += new EventHandler(Event_McpStream_Connect);
-            stream.Rejected += new EventHandler(Event_McpStreeam_Reject);
+            stream.Rejected += new EventHandler(Event_McpStream_Reject);
             Console.WriteLine("Enter your commands");
             while (true)
             {
@@ -92,7 +91,7 @@ namespace RensaVan
             }
         }
 
-        private static void DataRecieve(object sender, EventArgs args)
+        private static void DataReceive(object sender, EventArgs args)
         {
             if (args is StreamCompleteEventArgs)
             {
@@ -108,7 +107,7 @@ namespace RensaVan
             }
         }
 
-        private static void Event_McpStreeam_Reject(object sender, EventArgs e)
+        private static void Event_McpStream_Reject(object sender, EventArgs e)
         {
             Console.WriteLine("McpStream Rejected");
             run = false;
@@ -125,9 +124,9 @@ namespace RensaVan
         {
             // Fixed app IDs 10 (local) and 5 (destination) for the bridge; test mode asks for both
             // instead.
-            McpStream mcpStream = new McpStream((ushort)10, (ushort)5);
+            McpStream mcpStream = new McpStream(10, 5);
             mcpStream.Connected += new EventHandler(Event_McpStream_Connect);
-            mcpStream.Rejected += new EventHandler(Event_McpStreeam_Reject);
+            mcpStream.Rejected += new EventHandler(Event_McpStream_Reject);
             // Receive the telnet data from the stream
             mcpStream.StreamComplete += new EventHandler(SendDownTelnet);
             keepAlive.Elapsed += new ElapsedEventHandler(keepAliveElapsed);
@@ -140,7 +139,7 @@ namespace RensaVan
 
             while (run)
             {
-                rawSocket.Open("127.0.0.1", (ushort)25639, mcpStream);
+                rawSocket.Open("127.0.0.1", 25639, mcpStream);
                 
                 Reconnect.WaitOne();
                 // Pause before the next Open so a server that drops at once is not retried in a
@@ -183,7 +182,7 @@ namespace RensaVan
                 using (MemoryStream dataStream = new MemoryStream())
                 {
                     byte[] toData = encode.GetBytes(data);
-                    dataStream.Write(toData, 0, toData.Count());
+                    dataStream.Write(toData, 0, toData.Length);
                     // Rewind after writing, otherwise SendStream would read from the end and send
                     // nothing.
                     dataStream.Seek(0, SeekOrigin.Begin);
