@@ -46,7 +46,7 @@ namespace Tests
 
             // The next id, 768, is 3 once byte-swapped: the flag of an error packet.
             object mcpSender = typeof(McpStream).GetField("m_Sender", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sender);
-            typeof(McpBase).GetField("startTansactionId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(mcpSender, (ushort)757);
+            typeof(McpBase).GetField("startTransactionId", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(mcpSender, (ushort)757);
             sender.SendStream(new MemoryStream(data));
             Assert.Equal(data, Next(atReceiver));
         }

@@ -28,14 +28,14 @@ namespace AllaRen
         /// </summary>
         protected const int MCP_TRANSACTIONID_BASE = 4;
 
-        private ushort startTansactionId = 0;
+        private ushort startTransactionId = 0;
         protected System.Text.UTF8Encoding utf8 = new System.Text.UTF8Encoding();
 
         protected McpBase()
         {
             Random rand = new Random();
             // Random.Next excludes its upper bound, so the start value is in 5..65534.
-            startTansactionId = ((ushort)(rand.Next((MCP_TRANSACTIONID_BASE + 1),UInt16.MaxValue)));
+            startTransactionId = (ushort)rand.Next(MCP_TRANSACTIONID_BASE + 1, UInt16.MaxValue);
         }
 
         protected ushort NewTransactionId
@@ -44,13 +44,13 @@ namespace AllaRen
             {
                 // Each call adds 1, then adds 10 more once the value exceeds 5. For example, a
                 // start of 100 returns 111 and then 122. Arithmetic on ushort wraps past 65535.
-                startTansactionId = ++ startTansactionId;
-                if (MCP_TRANSACTIONID_BASE + 1 < startTansactionId)
+                ++startTransactionId;
+                if (MCP_TRANSACTIONID_BASE + 1 < startTransactionId)
                 {
-                    startTansactionId += 10;
+                    startTransactionId += 10;
 
                 }
-                return startTansactionId;
+                return startTransactionId;
             
             }
             
@@ -66,8 +66,8 @@ namespace AllaRen
             byte[] file_id = BitConverter.GetBytes(obj.transactionId);
             // The uint-to-int cast keeps the bit pattern, so sizes of 2^31 and above still
             // round-trip.
-            UInt32 netorder = ((UInt32)System.Net.IPAddress.HostToNetworkOrder(((int)obj.size)));
-            byte[] size = BitConverter.GetBytes((netorder));
+            UInt32 netorder = (UInt32)System.Net.IPAddress.HostToNetworkOrder((int)obj.size);
+            byte[] size = BitConverter.GetBytes(netorder);
             byte[] desc = new byte[size.Length + file_id.Length + obj.name.Length];
 
 
@@ -115,7 +115,7 @@ namespace AllaRen
             offset += 2;
 
             desc.size = BitConverter.ToUInt32(data, offset);
-            desc.size = ((UInt32)System.Net.IPAddress.NetworkToHostOrder(((int)desc.size)));
+            desc.size = (UInt32)System.Net.IPAddress.NetworkToHostOrder((int)desc.size);
             offset += 4;
 
             desc.name = new Byte[data.Length - offset];
@@ -146,7 +146,7 @@ namespace AllaRen
 
     /// <summary>
     /// Class <c>Mcp</c> provides an easy to use interface for creating a 
-    /// stream transfer between to socketed enpoints. 
+    /// stream transfer between two socketed endpoints. 
     /// </summary>
     public class Mcp : McpBase
     {
@@ -188,7 +188,6 @@ namespace AllaRen
 
         private void m_Receiver_StreamComplete(object sender, EventArgs e)
         {
-            StreamCompleteEventArgs myEvent = e as StreamCompleteEventArgs;
         }
 
         private void Event_Disconnected(object sender, EventArgs e)
@@ -200,7 +199,7 @@ namespace AllaRen
         }
 
         /// <summary>
-        /// Copys a file from local to remote appid
+        /// Copies a file from local to remote appid
         /// </summary>
         /// <param name="sourceFilename">Source file on local disk</param>
         /// <param name="destinationLocation">Destination to remote appid</param>
@@ -520,7 +519,7 @@ namespace AllaRen
              Byte[] chunk = new Byte[MaxPacketLength];
  
              MCPPacket packet = new MCPPacket();
-             packet.id = ((ushort)transactionId);
+             packet.id = transactionId;
 
              while (stream.Length != stream.Position)
              {
@@ -577,14 +576,14 @@ namespace AllaRen
 
     /// <summary>
     /// Class <c>Raw</c> provides an easy to use interface for creating a 
-    /// stream transfer between to socketed enpoints. 
+    /// stream transfer between two socketed endpoints. 
     /// </summary>
     public class Raw
     {
         /// <summary>
         /// Socket.Poll takes microseconds.
         /// </summary>
-        private const int RecievePollTimeDefault = 50000; //50ms
+        private const int ReceivePollTimeDefault = 50000; //50ms
 
         #region events
 
@@ -598,7 +597,7 @@ namespace AllaRen
         private System.Net.Sockets.Socket m_sock;
         private System.Net.IPEndPoint m_remotePort;
 
-        private System.Threading.Thread m_RecieveThread;
+        private System.Threading.Thread m_ReceiveThread;
 
         private McpStream m_sender;
         
@@ -619,8 +618,8 @@ namespace AllaRen
             m_sender = sender;
             
             // do Process
-            m_RecieveThread = new System.Threading.Thread(new System.Threading.ThreadStart(Thread_Reciever));
-            m_RecieveThread.IsBackground = true;
+            m_ReceiveThread = new System.Threading.Thread(new System.Threading.ThreadStart(Thread_Receiver));
+            m_ReceiveThread.IsBackground = true;
 
             System.Net.IPAddress ip = System.Net.IPAddress.Parse(ipAddress);
             m_remotePort = new System.Net.IPEndPoint(ip, socket);
@@ -650,7 +649,7 @@ namespace AllaRen
             }//while     
     
             // The receive thread starts only after the connect loop ends.
-            m_RecieveThread.Start();
+            m_ReceiveThread.Start();
         }
 
 
@@ -673,12 +672,12 @@ namespace AllaRen
             {
                 m_sock.Close();
             }
-            m_RecieveThread.Abort();
+            m_ReceiveThread.Abort();
         }
 
-        private void Thread_Reciever()
+        private void Thread_Receiver()
         {
-            System.Threading.Thread.CurrentThread.Name = "Thread_Reciever";
+            System.Threading.Thread.CurrentThread.Name = "Thread_Receiver";
 
             int size;
             System.IO.MemoryStream ms = null;
@@ -696,7 +695,7 @@ namespace AllaRen
                 // The first poll waits 50 ms. Later polls use a 0 timeout and continue only while
                 // a Receive fills the whole buffer. For example, reads of 16384, 16384 and 7232
                 // bytes go out as one stream.
-                int timeout = RecievePollTimeDefault;
+                int timeout = ReceivePollTimeDefault;
 
                 do
                 {
