@@ -107,7 +107,7 @@ namespace Zalvazo.Multiplexer
         /// </summary>
         private void Thread_Read()
         {
-            while ((Run == true))
+            while (Run == true)
             {
                 Read();
                 Thread.Sleep(1);

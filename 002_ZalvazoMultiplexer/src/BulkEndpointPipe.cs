@@ -109,7 +109,7 @@ namespace Zalvazo.Multiplexer
                   // Any real data resets the failure count, so only consecutive failures lead to a
                   // stop.
                   m_errorCounter = 0;
-		  Event_RecieveFromBulkPipe (null, new AsyncEventArgs (retvalue, dataRead));
+		  Event_ReceiveFromBulkPipe (null, new AsyncEventArgs (retvalue, dataRead));
 	      }
               else
               {
@@ -493,7 +493,7 @@ namespace Zalvazo.Multiplexer
         public interface BulkEndPointObserver
         {
 
-            void RecieveData(Zalvazo.Pipes.DataEventArgs args);
+            void ReceiveData(Zalvazo.Pipes.DataEventArgs args);
 
         }
 

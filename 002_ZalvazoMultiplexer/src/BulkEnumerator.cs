@@ -29,7 +29,7 @@ namespace Zalvazo.Multiplexer
         }
 
         #region Events
-        public event EventHandler<DataEventArgs> RecieveData;
+        public event EventHandler<DataEventArgs> ReceiveData;
         public event EventHandler<EndPointStatusEventArgs> EndPointAdded;
         public event EventHandler<EndPointStatusEventArgs> EndPointRemoved;
         #endregion
@@ -95,7 +95,7 @@ namespace Zalvazo.Multiplexer
 
             if (isSupportedDevice == null)
             {
-                isSupportedDevice = IsSuportedDeviceDefault;
+                isSupportedDevice = IsSupportedDeviceDefault;
             }
 
             lock (m_lockBulkDevices)
@@ -234,7 +234,7 @@ namespace Zalvazo.Multiplexer
             lock (m_lockBulkDevices)
             {
                 endpoint = new BulkEndPoint(AutoGenerateId(), e.Device.LinkName);
-                endpoint.RecieveData += Event_BulkEndpoint_RecieveData;
+                endpoint.ReceiveData += Event_BulkEndpoint_ReceiveData;
 
                 m_bulkDevices.Add(endpoint.Id, endpoint);
             }
@@ -245,11 +245,11 @@ namespace Zalvazo.Multiplexer
             }
         }
 
-        private void Event_BulkEndpoint_RecieveData(object sender, DataEventArgs e)
+        private void Event_BulkEndpoint_ReceiveData(object sender, DataEventArgs e)
         {
-            if (RecieveData != null)
+            if (ReceiveData != null)
             {
-                RecieveData(sender, e);
+                ReceiveData(sender, e);
             }
         }
 
@@ -279,7 +279,7 @@ namespace Zalvazo.Multiplexer
         private void RemoveBulkEndpoint(BulkEndPoint endpoint)
         {
             endpoint.Stop();
-            endpoint.RecieveData -= Event_BulkEndpoint_RecieveData;     // Remove event before we call dispose.
+            endpoint.ReceiveData -= Event_BulkEndpoint_ReceiveData;     // Remove event before we call dispose.
 
             endpoint.Dispose();
 
@@ -297,7 +297,7 @@ namespace Zalvazo.Multiplexer
             }
         }
 
-        private bool IsSuportedDeviceDefault(uint deviceType)
+        private bool IsSupportedDeviceDefault(uint deviceType)
         {
             return true;
         }

@@ -69,7 +69,7 @@ namespace Zalvazo.Multiplexer
         #endregion
 
         #region Events
-        public event EventHandler<Pipes.DataEventArgs> RecieveData;
+        public event EventHandler<Pipes.DataEventArgs> ReceiveData;
         #endregion
 
         #region Properties
@@ -429,7 +429,7 @@ namespace Zalvazo.Multiplexer
         }
 
         /// <summary>
-        /// Hands each received packet to RecieveData subscribers on this thread, one at a time, in
+        /// Hands each received packet to ReceiveData subscribers on this thread, one at a time, in
         /// arrival order.
         /// </summary>
         private void Thread_Read()
@@ -447,9 +447,9 @@ namespace Zalvazo.Multiplexer
                             break;
                         }
                         Pipes.DataEventArgs e = m_readPackets.Dequeue();
-                        if (RecieveData != null)
+                        if (ReceiveData != null)
                         {
-                            RecieveData(this, e);
+                            ReceiveData(this, e);
                         }
                     }
                 }

@@ -100,10 +100,10 @@ namespace Zalvazo.Multiplexer
 			set
 			{
 				// The old header is kept so its fields can be copied into the replacement header.
-				var tempPacket = m_packetHeader;
+				var oldHeader = m_packetHeader;
 				// An unknown value, including Default, keeps the current header type but still
 				// writes the raw value into its Version field.
-				switch ((PacketVersion)value)
+				switch (value)
 				{
 					case PacketVersion.v1:
 						m_headerType = typeof(MultiplexerPacketHeaderVersion1);
@@ -119,10 +119,10 @@ namespace Zalvazo.Multiplexer
 				// returned by deserialization depend on it.
 				m_headerSize = Marshal.SizeOf(Activator.CreateInstance(m_headerType));
 				m_packetHeader.Version = (UInt16)value;
-				m_packetHeader.EndPointId = tempPacket.EndPointId;
-				m_packetHeader.FromAppId = tempPacket.FromAppId;
-				m_packetHeader.ToAppId = tempPacket.ToAppId;
-				m_packetHeader.DataSize = tempPacket.DataSize;
+				m_packetHeader.EndPointId = oldHeader.EndPointId;
+				m_packetHeader.FromAppId = oldHeader.FromAppId;
+				m_packetHeader.ToAppId = oldHeader.ToAppId;
+				m_packetHeader.DataSize = oldHeader.DataSize;
 			}
 		}
         
@@ -259,14 +259,14 @@ namespace Zalvazo.Multiplexer
 			Byte[] headerData = new Byte[Marshal.SizeOf(m_headerType)];
 
 			// Serialize header
-			GCHandle packet = GCHandle.Alloc(header, GCHandleType.Pinned);
+			GCHandle pinnedHeader = GCHandle.Alloc(header, GCHandleType.Pinned);
 			try
 			{
-				Marshal.Copy(packet.AddrOfPinnedObject(), headerData, 0, headerData.Length);
+				Marshal.Copy(pinnedHeader.AddrOfPinnedObject(), headerData, 0, headerData.Length);
 			}
 			finally
 			{
-				packet.Free();
+				pinnedHeader.Free();
 			}
 
 			using(MemoryStream stream = new MemoryStream())
@@ -323,7 +323,7 @@ namespace Zalvazo.Multiplexer
 			int index = (int)DeserializeHeader(serializedData, dataSize, offset);
 
 			// As this packet has a larger packet size than the maximum then it is discarded
-			if((m_packetHeader.DataSize) > MaximumPacketSize)
+			if(m_packetHeader.DataSize > MaximumPacketSize)
 			{
 				// An oversized payload is treated as a disconnect, and only the header is skipped;
 				// the announced payload bytes are not consumed.
@@ -397,12 +397,7 @@ namespace Zalvazo.Multiplexer
 			}
 
 			// HeaderSize here is the size of the header type that was just read.
-			int index = (int)(offset + HeaderSize);
-
-			// Increment offset
-			offset = (uint)index;
-			
-			return (uint)index;
+			return (uint)(offset + HeaderSize);
 		}
 
 		#endregion // Serialization and Deserialization Logic
@@ -415,9 +410,9 @@ namespace Zalvazo.Multiplexer
 
 		private void Init()
 		{
-			// The maximum payload is a fixed total size minus the header. With a header of 12
+			// The maximum payload is the pipe buffer size minus the header. With a header of 12
 			// bytes, 716800 − 12 = 716788.
-			m_maxPacketSize = (uint)(716800 - HeaderSize);
+			m_maxPacketSize = (uint)(Pipes.Pipe.BufferSize - HeaderSize);
 		}
 
 		private static void EnsureHeaderFits(byte[] serializedData, Int32 dataSize, uint offset, Type headerType)

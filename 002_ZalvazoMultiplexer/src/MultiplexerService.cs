@@ -37,7 +37,7 @@ namespace Zalvazo.Multiplexer
         public void Start()
         {
             m_run = true;
-            m_bulk.RecieveData += Event_DeviceData;
+            m_bulk.ReceiveData += Event_DeviceData;
             m_bulk.Start();
             m_lobbyThread = new Thread(Thread_Lobby);
             m_lobbyThread.IsBackground = true;

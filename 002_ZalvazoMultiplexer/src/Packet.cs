@@ -215,11 +215,7 @@ namespace Zalvazo.Multiplexer
 
 			// Only the payload length feeds the hash, so packets of equal length collide; this
 			// still fits equality, since equal bytes mean equal length.
-			int tmpHashCode = PacketData.Count;
-
-			int HashCode = tmpHashCode;
-
-			return HashCode;
+			return PacketData.Count;
 		}
 
 		protected virtual void PR(string msg)
