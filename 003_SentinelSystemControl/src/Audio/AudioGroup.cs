@@ -34,13 +34,13 @@ namespace SentinelSystemControl.Audio
             Master = false;
         }
 
-        public Session(string name, int vol, bool mute, int id, string discription, bool master)
+        public Session(string name, int vol, bool mute, int id, string description, bool master)
         {
             Id = id;
             Name = name;
             Volume = vol;
             Mute = mute;
-            Description = discription;
+            Description = description;
             Master = master;
         }
     }

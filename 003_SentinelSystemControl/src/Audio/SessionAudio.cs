@@ -15,10 +15,10 @@ namespace SentinelSystemControl.Audio
     class SessionAudio : CompanionLib.ApiSubjectObject
     {
         /// <summary>
-        /// These timing constants are not read anywhere in this class.
+        /// The two timing constants are not read anywhere in this class.
         /// </summary>
         const int SessionsUpdate_PollTime = 500;
-        const int Nofity_UpdateTime = 30;
+        const int Notify_UpdateTime = 30;
         const int MIKE_AUDIO_SESSION = 2;
         const int MASTER_AUDIO_SESSION = 1;
 
@@ -87,8 +87,8 @@ namespace SentinelSystemControl.Audio
         {
             lock (this)
             {
-                sessionStates[1].session.Volume = Audio.Instance.MasterVolume;
-                sessionStates[1].session.Mute = Audio.Instance.Mute;
+                sessionStates[MASTER_AUDIO_SESSION].session.Volume = Audio.Instance.MasterVolume;
+                sessionStates[MASTER_AUDIO_SESSION].session.Mute = Audio.Instance.Mute;
             }
             Notify();
         }
@@ -96,8 +96,8 @@ namespace SentinelSystemControl.Audio
         {
             lock (this)
             {
-                sessionStates[2].session.Volume = Audio.Instance.MicrophoneVolume;
-                sessionStates[2].session.Mute = Audio.Instance.MicrophoneMute;
+                sessionStates[MIKE_AUDIO_SESSION].session.Volume = Audio.Instance.MicrophoneVolume;
+                sessionStates[MIKE_AUDIO_SESSION].session.Mute = Audio.Instance.MicrophoneMute;
             }
             Notify();
         }
@@ -126,17 +126,17 @@ namespace SentinelSystemControl.Audio
         {
             lock (this)
             {
-                foreach (var id in sessionStates.Values.ToArray())
+                foreach (var state in sessionStates.Values.ToArray())
                 {
-                    if ((id.session.Volume != id.lastTransmittedVolume)
-                        || id.session.Mute != id.lastTransmittedMuteState)
+                    if ((state.session.Volume != state.lastTransmittedVolume)
+                        || state.session.Mute != state.lastTransmittedMuteState)
                     {
                         var command = new CompanionLib.DataDictionary();
-                        command.Add(id.session.Id.ToString(), id.session);
+                        command.Add(state.session.Id.ToString(), state.session);
                         NotifyObservers("update", ref command);
                         GC.Collect();
-                        id.lastTransmittedVolume = id.session.Volume;
-                        id.lastTransmittedMuteState = id.session.Mute;
+                        state.lastTransmittedVolume = state.session.Volume;
+                        state.lastTransmittedMuteState = state.session.Mute;
                     }
                 }
             }
@@ -199,12 +199,12 @@ namespace SentinelSystemControl.Audio
                 sessionStates.Clear();
                 SessionState ss = new SessionState();
                 ss.lastTransmittedVolume = -1;
-                ss.session = new Session("Master Volume", Audio.Instance.MasterVolume, Audio.Instance.Mute, 1, "Master Volume Session", true);
-                sessionStates.Add(1, ss);
+                ss.session = new Session("Master Volume", Audio.Instance.MasterVolume, Audio.Instance.Mute, MASTER_AUDIO_SESSION, "Master Volume Session", true);
+                sessionStates.Add(MASTER_AUDIO_SESSION, ss);
                 ss = new SessionState();
                 ss.lastTransmittedVolume = -1;
-                ss.session = new Session("Master Microphone", Audio.Instance.MicrophoneVolume, Audio.Instance.MicrophoneMute, 2, "Master Mute Session", true);
-                sessionStates.Add(2, ss);
+                ss.session = new Session("Master Microphone", Audio.Instance.MicrophoneVolume, Audio.Instance.MicrophoneMute, MIKE_AUDIO_SESSION, "Master Mute Session", true);
+                sessionStates.Add(MIKE_AUDIO_SESSION, ss);
 
                 List<AudioControl> list = Audio.Instance.GetSessionList();
                 if (list != null)
@@ -290,19 +290,19 @@ namespace SentinelSystemControl.Audio
                 }
 
                 //remove removed sessions
-                foreach (var keys in sessionStates.Keys.ToArray())
+                foreach (var key in sessionStates.Keys.ToArray())
                 {
                     // Master entries 1 and 2 are never removed here.
-                    if (sessionStates[keys].session.Master)
+                    if (sessionStates[key].session.Master)
                     {
-                        sessionStates[keys].session.Volume = sessionStates[keys].session.Volume;
-                        sessionStates[keys].session.Mute = sessionStates[keys].session.Mute;
+                        sessionStates[key].session.Volume = sessionStates[key].session.Volume;
+                        sessionStates[key].session.Mute = sessionStates[key].session.Mute;
                     }
                     else
                     {
-                        if (!active.ContainsKey(keys))
+                        if (!active.ContainsKey(key))
                         {
-                            sessionStates.Remove(keys);
+                            sessionStates.Remove(key);
                             someChanges = true;
                         }
                     }
@@ -350,7 +350,7 @@ namespace SentinelSystemControl.Audio
                         {
                             // Ids 1 and 2 are not audio sessions, so they go straight to the
                             // master and microphone levels.
-                            if ((1).ToString().Equals(sess.ToString()))
+                            if (MASTER_AUDIO_SESSION.ToString().Equals(sess.ToString()))
                             {
                                 if (data.TryGetValue("volume", out val))
                                 {
@@ -366,7 +366,7 @@ namespace SentinelSystemControl.Audio
                                     data.Add("volume", Audio.Instance.MasterVolume);
                                 }
                             }
-                            if ((2).ToString().Equals(sess.ToString()))
+                            if (MIKE_AUDIO_SESSION.ToString().Equals(sess.ToString()))
                             {
                                 if (data.TryGetValue("volume", out val))
                                 {
@@ -421,7 +421,7 @@ namespace SentinelSystemControl.Audio
                         }
                         else
                         {
-                            if ((1).ToString().Equals(sess.ToString()))
+                            if (MASTER_AUDIO_SESSION.ToString().Equals(sess.ToString()))
                             {
                                 if (data.TryGetValue("mute", out val))
                                 {
@@ -437,7 +437,7 @@ namespace SentinelSystemControl.Audio
                                     data.Add("mute", Audio.Instance.Mute);
                                 }
                             }
-                            if ((2).ToString().Equals(sess.ToString()))
+                            if (MIKE_AUDIO_SESSION.ToString().Equals(sess.ToString()))
                             {
                                 if (data.TryGetValue("mute", out val))
                                 {

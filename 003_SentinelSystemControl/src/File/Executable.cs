@@ -9,10 +9,10 @@ namespace SentinelSystemControl.File
 {
     class Executable : File
     {
-        const string ARGS_SEPERATOR = "☺";
+        const string ARGS_SEPARATOR = "☺";
 
-        const char ENV_SEPERATOR = '%';
-        const char SPECIAL_SEPERATOR = '?';
+        const char ENV_SEPARATOR = '%';
+        const char SPECIAL_SEPARATOR = '?';
 
         delegate string ExpandStringConvertDelegate(string conversion);
 
@@ -35,12 +35,12 @@ namespace SentinelSystemControl.File
                     filename = obj as string;
                 }
 
-                string expandedParams = ExpandEnviromentVars(filename);
+                string expandedParams = ExpandEnvironmentVars(filename);
 
                 string noDir = expandedParams;
 
                 string args = string.Empty;
-                int startArgs = expandedParams.IndexOf(ARGS_SEPERATOR);
+                int startArgs = expandedParams.IndexOf(ARGS_SEPARATOR);
                 if (startArgs > 0)
                 {
                     noDir = expandedParams.Substring(0, startArgs);
@@ -60,12 +60,12 @@ namespace SentinelSystemControl.File
             }
         }
 
-        private string ExpandEnviromentVars(string input)
+        private string ExpandEnvironmentVars(string input)
         {
-            return ExpandString(input, ENV_SEPERATOR, EnviromentVarLookup);
+            return ExpandString(input, ENV_SEPARATOR, EnvironmentVarLookup);
         }
 
-        private string EnviromentVarLookup(string input)
+        private string EnvironmentVarLookup(string input)
         {
             string retVal = input;
             IDictionary variables = Environment.GetEnvironmentVariables();
@@ -81,10 +81,10 @@ namespace SentinelSystemControl.File
             return retVal;
         }
 
-        private string ExpandString(string input, char seperator, ExpandStringConvertDelegate converter)
+        private string ExpandString(string input, char separator, ExpandStringConvertDelegate converter)
         {
-            char st = seperator;
-            string ss = seperator.ToString();
+            char st = separator;
+            string ss = separator.ToString();
 
             if (input.Contains(ss))
             {
@@ -95,9 +95,9 @@ namespace SentinelSystemControl.File
                 while (input.Length >= currpos && input.Substring(currpos).Contains(ss))
                 {
                     start = input.IndexOf(st, currpos);
-                    currpos = start = start + 1; // Advance past seperator
+                    currpos = start = start + 1; // Advance past separator
                     end = input.IndexOf(st, currpos);
-                    currpos = end + 1; // Advance currentPos past the current seperator
+                    currpos = end + 1; // Advance currentPos past the current separator
 
                     if ((start == -1) || (end == -1))
                     {
@@ -106,12 +106,12 @@ namespace SentinelSystemControl.File
 
                     if (start < end)
                     {
-                        string secretStr = input.Substring( start, end - start );
-                        string converted = converter( secretStr.Trim( new char[] { st } ));
+                        string token = input.Substring( start, end - start );
+                        string converted = converter( token.Trim( new char[] { st } ));
 
-                        if (String.Compare(secretStr, converted) != 0)
+                        if (String.Compare(token, converted) != 0)
                         {
-                            input = input.Replace(ss + secretStr + ss, converted);
+                            input = input.Replace(ss + token + ss, converted);
                             // The scan goes on after the value, in the new string.
                             currpos = start - 1 + converted.Length;
                         }

@@ -246,35 +246,34 @@ namespace SentinelSystemControl.File
             {
                 string[] res = fileName.Split(',');
 
-                IntPtr[] addressWrapper = new IntPtr[1];
-                IntPtr[] addressWrappper2 = new IntPtr[1];
+                IntPtr[] largeIcons = new IntPtr[1];
+                IntPtr[] smallIcons = new IntPtr[1];
                 string file = res[0].Substring(1);
                 int index = int.Parse(res[1]);
-                uint ii = ExtractIconEx(file, index, addressWrapper, addressWrappper2, 1);
+                ExtractIconEx(file, index, largeIcons, smallIcons, 1);
                 // Only the large icon is used.
-                Win32.DestroyIcon(addressWrappper2[0]);
+                Win32.DestroyIcon(smallIcons[0]);
 
-                icon = Icon.FromHandle(addressWrapper[0]);
+                icon = Icon.FromHandle(largeIcons[0]);
             }
             else 
             {
-                IntPtr hImgSmall = IntPtr.Zero;
+                IntPtr hImgJumbo = IntPtr.Zero;
 
                 Win32.IImageList iml;
                 SHFILEINFO shinfo = new SHFILEINFO();
-                shinfo = new SHFILEINFO();
-                Win32.SHGetFileInfo(fileName, 0, ref shinfo, (uint)Marshal.SizeOf(shinfo), 0x100);
+                Win32.SHGetFileInfo(fileName, 0, ref shinfo, (uint)Marshal.SizeOf(shinfo), Win32.SHGFI_ICON);
                 // Only the index is needed: the jumbo icon comes from the image list.
                 Win32.DestroyIcon(shinfo.hIcon);
                 if (Win32.SHGetImageList(Win32.SHIL_JUMBO, ref Win32.ImageListGuid, out iml) != Win32.S_OK)
                     return icon;
 
-                if (iml.GetIcon(shinfo.iIcon, Win32.ILD_TRANSPARENT, ref hImgSmall) != Win32.S_OK)
+                if (iml.GetIcon(shinfo.iIcon, Win32.ILD_TRANSPARENT, ref hImgJumbo) != Win32.S_OK)
                     return icon;
 
                 try
                 {
-                    icon = Icon.FromHandle(hImgSmall);
+                    icon = Icon.FromHandle(hImgJumbo);
                 }
                 catch (System.Exception e) { }
             }
@@ -286,9 +285,9 @@ namespace SentinelSystemControl.File
             Icon icon = GetFileIcon(fileName, size);
             Bitmap bitmap = null;
 
-            string f1 = System.IO.Path.GetExtension(fileName).ToLower();
-            if (f1 == ".jpg" || f1 == ".jpeg" || f1 == ".jpe" || f1 == ".jfif" ||
-                f1 == ".bmp" || f1 == ".gif" || f1 == ".png" || f1 == ".tif" || f1 == ".tiff")
+            string extension = System.IO.Path.GetExtension(fileName).ToLower();
+            if (extension == ".jpg" || extension == ".jpeg" || extension == ".jpe" || extension == ".jfif" ||
+                extension == ".bmp" || extension == ".gif" || extension == ".png" || extension == ".tif" || extension == ".tiff")
             {
                 try
                 {
@@ -317,7 +316,7 @@ namespace SentinelSystemControl.File
 
                 using (Bitmap original = bitmap)
                 {
-                    bitmap = new Bitmap((System.Drawing.Image)original, size);
+                    bitmap = new Bitmap(original, size);
                 }
             }
 
@@ -339,12 +338,12 @@ namespace SentinelSystemControl.File
 
         public static Icon GetIconFromFile(string Filename, int index)
         {
-            IntPtr SmallHandle = Win32.ExtractIcon(IntPtr.Zero, Filename, index);
+            IntPtr handle = Win32.ExtractIcon(IntPtr.Zero, Filename, index);
 
             Icon ico = null;
-            if ((int)SmallHandle > 1)
+            if ((int)handle > 1)
             {
-                ico = Icon.FromHandle(SmallHandle);
+                ico = Icon.FromHandle(handle);
             }
 
             return ico;

@@ -29,7 +29,7 @@ namespace SentinelSystemControl.File
 			{
 				data["originalName"] = obj;
 
-				string targetFile = ExpandEnviromentVars(obj as string);
+				string targetFile = ExpandEnvironmentVars(obj as string);
 
                 targetFile = targetFile.Trim(new char[]{'"'});
                 if (targetFile.Contains(ARGS_SEPARATOR)) {
@@ -56,11 +56,11 @@ namespace SentinelSystemControl.File
 			object obj;
 			if (data.TryGetValue("name", out obj))
 			{
-				string _fileName = obj.ToString();
-				if (System.IO.File.Exists(_fileName))
+				string fileName = obj.ToString();
+				if (System.IO.File.Exists(fileName))
 				{
 					MemoryStream memStream = new MemoryStream();
-					Icon icon = new Icon(_fileName);
+					Icon icon = new Icon(fileName);
 					System.Drawing.Image image = icon.ToBitmap();
 					image.Save(memStream, System.Drawing.Imaging.ImageFormat.Png);
 
@@ -141,12 +141,12 @@ namespace SentinelSystemControl.File
             }
         }
 
-        private string ExpandEnviromentVars(string input)
+        private string ExpandEnvironmentVars(string input)
         {
-            return ExpandString(input, ENV_SEPARATOR, EnviromentVarLookup);
+            return ExpandString(input, ENV_SEPARATOR, EnvironmentVarLookup);
         }
 
-        private string EnviromentVarLookup(string input)
+        private string EnvironmentVarLookup(string input)
         {
             string retVal = input;
             IDictionary variables = Environment.GetEnvironmentVariables();
@@ -162,10 +162,10 @@ namespace SentinelSystemControl.File
             return retVal;
         }
 
-        private string ExpandString(string input, char seperator, ExpandStringConvertDelegate converter)
+        private string ExpandString(string input, char separator, ExpandStringConvertDelegate converter)
         {
-            char st = seperator;
-            string ss = seperator.ToString();
+            char st = separator;
+            string ss = separator.ToString();
 
             if (input.Contains(ss))
             {
@@ -176,9 +176,9 @@ namespace SentinelSystemControl.File
                 while (input.Length >= currpos && input.Substring(currpos).Contains(ss))
                 {
                     start = input.IndexOf(st, currpos);
-                    currpos = start = start + 1; // Advance past seperator
+                    currpos = start = start + 1; // Advance past separator
                     end = input.IndexOf(st, currpos);
-                    currpos = end + 1; // Advance currentPos past the current seperator
+                    currpos = end + 1; // Advance currentPos past the current separator
 
                     if ((start == -1) || (end == -1))
                     {
@@ -187,12 +187,12 @@ namespace SentinelSystemControl.File
 
                     if (start < end)
                     {
-                        string secretStr = input.Substring(start, end - start);
-                        string converted = converter(secretStr.Trim(new char[] { st }));
+                        string token = input.Substring(start, end - start);
+                        string converted = converter(token.Trim(new char[] { st }));
 
-                        if (String.Compare(secretStr, converted) != 0)
+                        if (String.Compare(token, converted) != 0)
                         {
-                            input = input.Replace(ss + secretStr + ss, converted);
+                            input = input.Replace(ss + token + ss, converted);
                             // The scan goes on after the value, in the new string.
                             currpos = start - 1 + converted.Length;
                         }

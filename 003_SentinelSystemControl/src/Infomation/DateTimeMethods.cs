@@ -10,7 +10,7 @@ namespace SentinelSystemControl.Infomation
 {
     public class DateTimeMethods : ApiSubjectObject
     {
-        private const int DATE_TIME_APP_ID = 7;
+        private const ushort DATE_TIME_APP_ID = 7;
 
         CompanionClass m_Companion;
         DateTime lastCheck;
@@ -84,8 +84,8 @@ namespace SentinelSystemControl.Infomation
 
                 //calc the time zone
                 DateTime currDateTime = DateTime.Now;
-                DateTime currUTC = currDateTime.ToLocalTime();
-                TimeSpan offset = currUTC - currUTC.ToUniversalTime();
+                DateTime currLocal = currDateTime.ToLocalTime();
+                TimeSpan offset = currLocal - currLocal.ToUniversalTime();
                 int HourDiff = offset.Hours;
                 int MinDiff = Math.Abs(offset.Minutes);
 
@@ -101,9 +101,9 @@ namespace SentinelSystemControl.Infomation
             DataDictionary data = new DataDictionary();
             Get(ref data);
 
-            string subId = "system.information.datetime.get " + Serialise.ToJson(data);
+            string command = "system.information.datetime.get " + Serialise.ToJson(data);
 
-            Send((ushort)DATE_TIME_APP_ID, subId);
+            Send(DATE_TIME_APP_ID, command);
         }
     }
 }

@@ -61,13 +61,13 @@ namespace SentinelSystemControl.Infomation
         /// </summary>
         private void PacketsPerSec(ref DataDictionary data)
         {
-            long bytesSent = 0;
-            long bytesReceived = 0;
+            long packetsSent = 0;
+            long packetsReceived = 0;
 
             if (!NetworkInterface.GetIsNetworkAvailable())
             {
-                data.Add(PACKETS_SENT_KEY, bytesSent);
-                data.Add(PACKETS_RECEIVED_KEY, bytesReceived);
+                data.Add(PACKETS_SENT_KEY, packetsSent);
+                data.Add(PACKETS_RECEIVED_KEY, packetsReceived);
                 return;
             }
 
@@ -76,11 +76,11 @@ namespace SentinelSystemControl.Infomation
             foreach (NetworkInterface ni in nets)
             {
                 IPv4InterfaceStatistics stats = ni.GetIPv4Statistics();
-                bytesReceived += stats.UnicastPacketsReceived + stats.NonUnicastPacketsReceived;
-                bytesSent += stats.UnicastPacketsSent + stats.NonUnicastPacketsSent;
+                packetsReceived += stats.UnicastPacketsReceived + stats.NonUnicastPacketsReceived;
+                packetsSent += stats.UnicastPacketsSent + stats.NonUnicastPacketsSent;
             }
-            data.Add(PACKETS_SENT_KEY, bytesSent);
-            data.Add(PACKETS_RECEIVED_KEY, bytesReceived);
+            data.Add(PACKETS_SENT_KEY, packetsSent);
+            data.Add(PACKETS_RECEIVED_KEY, packetsReceived);
         }
     }
 }
