@@ -299,7 +299,7 @@ namespace Tests
                     // which would first wait 5 seconds.
                     asked.Close();
                     silent.AcceptSocket().Close();
-                    Thread download = (Thread)typeof(UpdaterInterface).GetField("t", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updater);
+                    Thread download = (Thread)typeof(UpdaterInterface).GetField("transfereT", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(updater);
                     Assert.True(download.Join(3000), "the update goes on");
                 }
                 catch (Exception e)

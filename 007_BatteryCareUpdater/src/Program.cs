@@ -23,11 +23,11 @@ namespace BatteryCareUpdater
                     
                     if(args.Length != 0) {
 
-                        string lang = args[0].ToString();
+                        string lang = args[0];
                         bool isMajor = false;
                         if(args.Length >= 2)
                         {
-                            if (args[1].ToString().Equals("major"))
+                            if (args[1].Equals("major"))
                             {
                                 isMajor = true;
                             }

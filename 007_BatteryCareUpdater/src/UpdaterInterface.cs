@@ -37,7 +37,7 @@ namespace BatteryCareUpdater
         private string AUX_URL_ALT = Properties.Settings.Default.MirrorServer + "BatteryCareAux.exe";
         private string CL_URL_ALT = Properties.Settings.Default.MirrorServer + "Changelog.txt";
 
-        private Thread verificaT, t;
+        private Thread verificaT, transfereT;
 
         private Rectangle resolucao;
 
@@ -109,10 +109,10 @@ namespace BatteryCareUpdater
             Thread.Sleep(500);
 
             // Start thread
-            t = new Thread(transfereZip);
-            t.CurrentCulture = new CultureInfo(lang);
-            t.CurrentUICulture = new CultureInfo(lang);
-            t.Start();
+            transfereT = new Thread(transfereZip);
+            transfereT.CurrentCulture = new CultureInfo(lang);
+            transfereT.CurrentUICulture = new CultureInfo(lang);
+            transfereT.Start();
             Thread.Sleep(100);
         }
 
@@ -633,7 +633,7 @@ namespace BatteryCareUpdater
             // kill threads
             try
             {
-                t.Abort();
+                transfereT.Abort();
                 verificaT.Abort();
             }
             catch (Exception e)
@@ -646,7 +646,7 @@ namespace BatteryCareUpdater
                 //lança aux.exe
                 try
                 {
-                    System.Diagnostics.Process.Start(pathUserFolder + "\\BatteryCareAux.exe", Application.StartupPath.ToString());
+                    System.Diagnostics.Process.Start(pathUserFolder + "\\BatteryCareAux.exe", Application.StartupPath);
                     Files.escreveLog("Aux launched");
                 }
                 catch (Exception e)
@@ -666,7 +666,7 @@ namespace BatteryCareUpdater
             abortByUser = true;
             try
             {
-                t.Abort();
+                transfereT.Abort();
                 verificaT.Abort();
             }
             catch (Exception ex) {
