@@ -13,9 +13,9 @@ namespace Sony.PELVOVAN.Utility.BCF
         private FormSetting m_FormSetting;
         private CSudLib m_SudLib = new CSudLib();
 
-        public BCFControl(FormSetting formSettng)
+        public BCFControl(FormSetting formSetting)
         {
-            m_FormSetting = formSettng;
+            m_FormSetting = formSetting;
         }
 
         /// <summary>
@@ -59,9 +59,7 @@ namespace Sony.PELVOVAN.Utility.BCF
             // Code 3 and any out-of-range value fall back to 100 percent, so an unknown mode never
             // limits charging.
             int EcVolume = 100;
-            int VolumeInt = BCFValue;
-
-            switch (VolumeInt)
+            switch (BCFValue)
             {
                 case 0x00:
                     EcVolume = 100;

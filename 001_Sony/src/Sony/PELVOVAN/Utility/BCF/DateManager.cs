@@ -24,7 +24,7 @@ namespace Sony.PELVOVAN.Utility.BCF
         /// BCF設定のデフォルトデータを取得します。
         /// </summary>
         /// <returns>BCF設定のデフォルトデータ</returns>
-        public static int GetRegBCFDefauleInfo()
+        public static int GetRegBCFDefaultInfo()
         {
             int BCFDefaultInfo = 0;
             XmlData xd = new XmlData();

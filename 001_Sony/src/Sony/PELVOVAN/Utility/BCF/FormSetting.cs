@@ -43,10 +43,10 @@ namespace Sony.PELVOVAN.Utility.BCF
 			BCF_BATTERY_NO_HAVE = 14,
 			BCF_ALL_SET_DISABLE = 15
 		}
-		public  string ecoAdvanceVaule
+		public  string ecoAdvanceValue
 		{
-			set { m_BCFAdvanceVaule = value; }
-			get { return m_BCFAdvanceVaule; }
+			set { m_BCFAdvanceValue = value; }
+			get { return m_BCFAdvanceValue; }
 		}
 		
 		private const string NOTADMINISTRATOR = "NOTADMINISTRATOR";
@@ -67,7 +67,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 		private const int WM_DISPLAYCHANGE = 126;
 		private const int WS_SHOWNORMAL = 1;
 		private System.Windows.Forms.CheckBox checkBoxBCFEnable;
-		private string m_BCFAdvanceVaule;
+		private string m_BCFAdvanceValue;
 		private  bool m_ListenMessage = false;
 		private bool m_BatteryStatus;
 		private int m_BatteryReadCount;
@@ -112,7 +112,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 		private string AVI_CHARGE_50 = Application.StartupPath + "\\charge50.avi";
 		private string AVI_CHARGE_80 = Application.StartupPath + "\\charge80.avi";
 		private string AVI_CHARGE_100 = Application.StartupPath + "\\charge100.avi";
-		private bool m_WaitRegNofify = true;
+		private bool m_WaitRegNotify = true;
 
 
 		public FormSetting()
@@ -121,7 +121,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 			{
 				InitializeComponent();
 				m_BCFControl = new BCFControl(this);
-				m_BCFAdvanceVaule = StringTable.BCF_STR_100;   
+				m_BCFAdvanceValue = StringTable.BCF_STR_100;   
 			}
 			catch
 			{
@@ -192,7 +192,7 @@ namespace Sony.PELVOVAN.Utility.BCF
             this.checkBoxBCFEnable.Checked = true;
             this.checkBoxBCFEnable.CheckState = System.Windows.Forms.CheckState.Checked;
             this.checkBoxBCFEnable.Name = "checkBoxBCFEnable";
-            this.checkBoxBCFEnable.Click += new System.EventHandler(this.checkBoxBCFEnable_CheckedChanged);
+            this.checkBoxBCFEnable.Click += new System.EventHandler(this.checkBoxBCFEnable_Click);
             // 
             // labelTilte1
             // 
@@ -272,7 +272,7 @@ namespace Sony.PELVOVAN.Utility.BCF
             this.radioButtonBCFAdvanceMode.BackgroundImage = null;
             this.radioButtonBCFAdvanceMode.Cursor = System.Windows.Forms.Cursors.Default;
             this.radioButtonBCFAdvanceMode.Name = "radioButtonBCFAdvanceMode";
-            this.radioButtonBCFAdvanceMode.Click += new System.EventHandler(this.radioButtonBCFAdvanceMode_CheckedChanged);
+            this.radioButtonBCFAdvanceMode.Click += new System.EventHandler(this.radioButtonBCFAdvanceMode_Click);
             // 
             // radioButtonNoBattery
             // 
@@ -297,14 +297,14 @@ namespace Sony.PELVOVAN.Utility.BCF
             this.radioButtonBCFMode.Checked = true;
             this.radioButtonBCFMode.Name = "radioButtonBCFMode";
             this.radioButtonBCFMode.TabStop = true;
-            this.radioButtonBCFMode.Click += new System.EventHandler(this.radioButtonBCFMode_CheckedChanged);
+            this.radioButtonBCFMode.Click += new System.EventHandler(this.radioButtonBCFMode_Click);
             // 
             // radioButtonBCFSuperModo
             // 
             resources.ApplyResources(this.radioButtonBCFSuperModo, "radioButtonBCFSuperModo");
             this.radioButtonBCFSuperModo.BackgroundImage = null;
             this.radioButtonBCFSuperModo.Name = "radioButtonBCFSuperModo";
-            this.radioButtonBCFSuperModo.Click += new System.EventHandler(this.radioButtonBCFSuperModo_CheckedChanged);
+            this.radioButtonBCFSuperModo.Click += new System.EventHandler(this.radioButtonBCFSuperModo_Click);
             // 
             // pictureBoxIcon
             // 
@@ -498,7 +498,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 
 						switch(wparam)
 						{
-							case (int)PBT_APMPOWERSTATUSCHANGE:               
+							case PBT_APMPOWERSTATUSCHANGE:               
 								WinApi.GetACLineState(ref m_IsAConLine);
 
 								// If battery presence has not changed, only the AC line state may
@@ -518,7 +518,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 									}
 									else
 									{
-										// Resets the no-battery marker so DoWeakUp does not
+										// Resets the no-battery marker so DoWakeUp does not
 										// rebuild the UI a second time.
 										m_CurrentState = BCFState.BCF_ALL_DISTABLE;
 										bCFReaderCommand.Command = m_CSudLib.GetBCFMode();
@@ -541,12 +541,12 @@ namespace Sony.PELVOVAN.Utility.BCF
 											// registry itself, and DoEvents dispatches the
 											// resulting REG_CHANGE_NOTIFY while it is off, so this
 											// write is not handled as an outside change.
-											m_WaitRegNofify = false;
+											m_WaitRegNotify = false;
 											DateManager.SetRegBCFInfo(m_CurrentBCFCommand.Command);
 											Application.DoEvents();
-											m_WaitRegNofify = true;
+											m_WaitRegNotify = true;
 											UpdateSettingStat(ParseInfo(m_CurrentBCFCommand.Command));
-											ResetContro();
+											ResetControl();
 											StartBatteryRead();
 											// As in Init, the listener opens after the state is written.
 											WinApi.OpenRegListen(this.Handle, DateManager.BCF_REG_PATH);
@@ -556,14 +556,14 @@ namespace Sony.PELVOVAN.Utility.BCF
 									break;
 								}
 								
-							case (int)PBT_APMRESUMESUSPEND:
-								DoWeakUp();
+							case PBT_APMRESUMESUSPEND:
+								DoWakeUp();
 								break;
-							case (int)PBT_APMRESUMEAUTOMATIC:
-								DoWeakUp();
+							case PBT_APMRESUMEAUTOMATIC:
+								DoWakeUp();
 								break;
-							case (int)PBT_APMRESUMECRITICAL:
-								DoWeakUp();
+							case PBT_APMRESUMECRITICAL:
+								DoWakeUp();
 								break;
 							default:
 								break;
@@ -571,8 +571,8 @@ namespace Sony.PELVOVAN.Utility.BCF
 					}
 
 					// Registry changes are re-read and shown only when they come from elsewhere;
-					// see m_WaitRegNofify.
-					if(m.Msg == REG_CHANGE_NOTIFY && m_WaitRegNofify)
+					// see m_WaitRegNotify.
+					if(m.Msg == REG_CHANGE_NOTIFY && m_WaitRegNotify)
 					{
 						WinApi.GetACLineState(ref m_IsAConLine);
 						BCFReaderCommand bCFReaderCommand = new BCFReaderCommand();
@@ -590,7 +590,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 
 							UpdateSettingStat(BCFState.BCF_ENABLED);
 							UpdateSettingStat(ParseInfo(m_CurrentBCFCommand.Command));
-							ResetContro();
+							ResetControl();
 						}
 						UpdateIconView();
 					}
@@ -606,7 +606,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 		private bool CheckSettingEnabled()
 		{
 			WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-			return (bool) principal.IsInRole(WindowsBuiltInRole.Administrator);        
+			return principal.IsInRole(WindowsBuiltInRole.Administrator);        
 		}
 		private  bool CheckMachineEnabled()
 		{
@@ -616,7 +616,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 		/// On resume the battery may have been removed or inserted; the controls are rebuilt from
 		/// the stored command only when it was previously missing.
 		/// </summary>
-		private void DoWeakUp()
+		private void DoWakeUp()
 		{
 			WinApi.GetACLineState(ref m_IsAConLine);
 			m_BatteryStatus = CheckBatteryOnLine();
@@ -632,7 +632,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 				m_CurrentBCFCommand.Command = DateManager.GetRegBCFInfo();
 				UpdateSettingStat(BCFState.BCF_ENABLED);
 				UpdateSettingStat(ParseInfo(m_CurrentBCFCommand.Command));
-				ResetContro();
+				ResetControl();
 			}
 			UpdateIconView();
 			// Always re-syncs the advanced level for a few ticks after waking.
@@ -642,7 +642,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 		/// Machines without the feature lock the whole UI; non-administrators see the state but
 		/// cannot change it; administrators keep the controls as set.
 		/// </summary>
-		private void ResetContro()
+		private void ResetControl()
 		{
 			if(CheckMachineEnabled())
 			{
@@ -669,13 +669,13 @@ namespace Sony.PELVOVAN.Utility.BCF
 			switch(currentBCFCommand.AdvanceModeStatus)
 			{                
 				case BCFReaderCommand.BCFMode.Mode050:
-					m_BCFAdvanceVaule = StringTable.BCF_STR_50;
+					m_BCFAdvanceValue = StringTable.BCF_STR_50;
 					break;
 				case BCFReaderCommand.BCFMode.Mode080:
-					m_BCFAdvanceVaule = StringTable.BCF_STR_80;
+					m_BCFAdvanceValue = StringTable.BCF_STR_80;
 					break;
 				case BCFReaderCommand.BCFMode.Mode100:
-					m_BCFAdvanceVaule = StringTable.BCF_STR_100;
+					m_BCFAdvanceValue = StringTable.BCF_STR_100;
 					break;
 				default:
 					break;
@@ -740,10 +740,10 @@ namespace Sony.PELVOVAN.Utility.BCF
 			DateManager.SetRegBCFInfo(m_CurrentBCFCommand.Command);
 
 			WinApi.GetACLineState(ref m_IsAConLine);  
-			ResetContro();
+			ResetControl();
 			// The listener is opened only after the state is written, so that write does not raise
 			// a change notification.
-			WinApi.OpenRegListen(this.Handle, @"SOFTWARE\Sony Corporation\Battery Care Function");
+			WinApi.OpenRegListen(this.Handle, DateManager.BCF_REG_PATH);
 			UpdateIconView();
 		}
 
@@ -776,15 +776,15 @@ namespace Sony.PELVOVAN.Utility.BCF
 				bCFReaderCommand.ModeStatus = BCFReaderCommand.BCFMode.ModeOther;
 				bCFReaderCommand.BCFAdvanceEnable = true;
 
-				if(StringTable.BCF_STR_100 == m_BCFAdvanceVaule)
+				if(StringTable.BCF_STR_100 == m_BCFAdvanceValue)
 				{
 					bCFReaderCommand.AdvanceModeStatus = BCFReaderCommand.BCFMode.Mode100;
 				}                    
-				else if(StringTable.BCF_STR_80== m_BCFAdvanceVaule)
+				else if(StringTable.BCF_STR_80== m_BCFAdvanceValue)
 				{
 					bCFReaderCommand.AdvanceModeStatus = BCFReaderCommand.BCFMode.Mode080;
 				}
-				else if(StringTable.BCF_STR_50 == m_BCFAdvanceVaule)
+				else if(StringTable.BCF_STR_50 == m_BCFAdvanceValue)
 				{
 					bCFReaderCommand.AdvanceModeStatus = BCFReaderCommand.BCFMode.Mode050;
 				}
@@ -846,15 +846,15 @@ namespace Sony.PELVOVAN.Utility.BCF
 			}
 			return bCFState;
 		}
-		private void radioButtonBCFMode_CheckedChanged(object sender, System.EventArgs e)
+		private void radioButtonBCFMode_Click(object sender, System.EventArgs e)
 		{
 			UpdateSettingStat(BCFState.BCF_MODE);
 		}
-		private void radioButtonBCFSuperModo_CheckedChanged(object sender, System.EventArgs e)
+		private void radioButtonBCFSuperModo_Click(object sender, System.EventArgs e)
 		{
 			UpdateSettingStat(BCFState.BCF_SUPER_MODE);
 		}
-		private void radioButtonBCFAdvanceMode_CheckedChanged(object sender, System.EventArgs e)
+		private void radioButtonBCFAdvanceMode_Click(object sender, System.EventArgs e)
 		{
 			UpdateSettingStat(BCFState.BCF_ADVANCE_MODE);
 		}
@@ -1005,7 +1005,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 			// Cleared so the programmatic text change does not run as a user choice in
 			// comboBoxBCFAdvance_SelectedIndexChanged.
 			m_ComBoxEnable = false;
-			comboBoxBCFAdvance.Text = m_BCFAdvanceVaule;
+			comboBoxBCFAdvance.Text = m_BCFAdvanceValue;
 			m_ComBoxEnable = true;
 			// Apply is enabled only when the form differs from m_CurrentBCFCommand: the enable flag
 			// or the mode differs, or both are ModeOther and the advanced level differs.
@@ -1157,7 +1157,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 			catch
 			{}
 		}
-		private void checkBoxBCFEnable_CheckedChanged(object sender, System.EventArgs e)
+		private void checkBoxBCFEnable_Click(object sender, System.EventArgs e)
 		{
 			if(checkBoxBCFEnable.Checked)
 			{
@@ -1219,7 +1219,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 
 		private void buttonDefaul_Click(object sender, System.EventArgs e)
 		{
-			int regCommand = DateManager.GetRegBCFDefauleInfo();
+			int regCommand = DateManager.GetRegBCFDefaultInfo();
 			BCFState bCFState = ParseInfo(regCommand);
 			BCFReaderCommand bCFReaderCommand = new BCFReaderCommand();
 			bCFReaderCommand.Command = m_CSudLib.GetBCFMode();
@@ -1245,7 +1245,7 @@ namespace Sony.PELVOVAN.Utility.BCF
 			{
 				// Only user changes are taken; m_ComBoxModify is set in both cases so
 				// ResetBatteryDisp leaves the combo alone after any change.
-				m_BCFAdvanceVaule = comboBoxBCFAdvance.Text;
+				m_BCFAdvanceValue = comboBoxBCFAdvance.Text;
 				UpdateSettingStat(BCFState.BCF_ADVANCE_MODE);
 			}
 			m_ComBoxModify = true;
@@ -1324,19 +1324,19 @@ namespace Sony.PELVOVAN.Utility.BCF
 				return;
 			}
 			m_CurrentBCFCommand.AdvanceModeStatus = bCFReaderCommand.AdvanceModeStatus;
-			m_WaitRegNofify = false;
+			m_WaitRegNotify = false;
 			DateManager.SetRegBCFInfo(m_CurrentBCFCommand.Command);
 			// Blocks the UI for a second, then pumps messages so the notification from this write
-			// is dispatched while m_WaitRegNofify is still false.
+			// is dispatched while m_WaitRegNotify is still false.
 			Thread.Sleep(1000);
 			Application.DoEvents();
-			m_WaitRegNofify = true;
+			m_WaitRegNotify = true;
 			// A level chosen by the user in the combo is not overwritten by the hardware reading.
 			if(!m_ComBoxModify)
 			{
 				m_ComBoxEnable = false;
 				DisplayBatterySet(m_CurrentBCFCommand);
-				comboBoxBCFAdvance.Text = m_BCFAdvanceVaule;
+				comboBoxBCFAdvance.Text = m_BCFAdvanceValue;
 				m_ComBoxEnable = true;
 			}
 			UpdateIconView();

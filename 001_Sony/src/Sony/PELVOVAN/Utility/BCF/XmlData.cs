@@ -155,9 +155,8 @@ namespace Sony.PELVOVAN.Utility.BCF
                     }
                     m_Document.Save(m_fileName); 
                 }
-                catch (Exception e)
+                catch
                 {
-                    string szError = e.Message;
                     Console.WriteLine(" writer xml error! ");
                 }
             }
