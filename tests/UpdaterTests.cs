@@ -28,7 +28,7 @@ namespace Tests
             Directory.CreateDirectory(Program);
             Directory.CreateDirectory(Served);
             string built = Path.GetDirectoryName(typeof(UpdaterInterface).Assembly.Location)
-                .Replace(Path.DirectorySeparatorChar + "tests" + Path.DirectorySeparatorChar, Path.DirectorySeparatorChar + "007_BatteryCareUpdater" + Path.DirectorySeparatorChar);
+                .Replace(Path.DirectorySeparatorChar + "tests" + Path.DirectorySeparatorChar, Path.DirectorySeparatorChar + "BatteryCareUpdater" + Path.DirectorySeparatorChar);
             foreach (string file in Directory.GetFiles(built))
             {
                 System.IO.File.Copy(file, Path.Combine(Program, Path.GetFileName(file)));

@@ -1,4 +1,4 @@
-// STAND-IN for the main program that the updater (007_BatteryCareUpdater) waits for, and, as
+// STAND-IN for the main program that the updater (BatteryCareUpdater) waits for, and, as
 // copies under their names, for the programs it starts: BatteryCareAux.exe and
 // SetupBatteryCare.exe. Each start appends "<file name> <arguments>" to the file named by
 // BATTERYCARE_STUB_LOG (default: started.log beside the program). As BatteryCare.exe it makes the
