@@ -9,7 +9,7 @@ namespace RensaVan
 {
 	class Program
 	{
-        static ManualResetEvent MRE = new ManualResetEvent(false);
+        static ManualResetEvent StreamAnswered = new ManualResetEvent(false);
         static AutoResetEvent Reconnect = new AutoResetEvent(false);
         static double Interval = 60000;
         static System.Timers.Timer keepAlive = new System.Timers.Timer(Interval);
@@ -78,9 +78,9 @@ namespace RensaVan
             Console.WriteLine("Enter your commands");
             while (true)
             {
-                // MRE is a ManualResetEvent that is never reset, so after the first Connected or
-                // Rejected this wait no longer blocks.
-                MRE.WaitOne();
+                // StreamAnswered is a ManualResetEvent that is never reset, so after the first
+                // Connected or Rejected this wait no longer blocks.
+                StreamAnswered.WaitOne();
                 data = Console.ReadLine();
 
                 MemoryStream dataStream = new MemoryStream(encoding.GetBytes(data));
@@ -111,13 +111,13 @@ namespace RensaVan
         {
             Console.WriteLine("McpStream Rejected");
             run = false;
-            MRE.Set();
+            StreamAnswered.Set();
         }
 
         private static void Event_McpStream_Connect(object sender, EventArgs e)
         {
             Console.WriteLine("McpStream Connected");
-            MRE.Set();
+            StreamAnswered.Set();
         }
 
         static void StartTeamSpeak()
@@ -132,7 +132,7 @@ namespace RensaVan
             keepAlive.Elapsed += new ElapsedEventHandler(keepAliveElapsed);
             // Block until the stream reports Connected or Rejected; on Rejected run is already
             // false, so the loop below never opens the socket.
-            MRE.WaitOne();
+            StreamAnswered.WaitOne();
             rawSocket = new Raw();
             rawSocket.Connected += new EventHandler(Event_Socket_Connected);
             rawSocket.Disconnected += new EventHandler(Event_Socket_Disconnected);
