@@ -70,7 +70,6 @@ namespace SentinelSystemControl.Device
                 Zalvazo.Devices.Device device;
                 if (search is string && m_List.Devices.ToDictionary(LinkName, Identity).TryGetValue((string)search, out device))
                 {
-                    var t = new TorontoDevice(device.LinkName);
                     outData.Add(device.LinkName, device);
                 }
             }
