@@ -92,9 +92,9 @@ namespace Sony.PELVOVAN.Utility.BCF
             }
 
             byte batteryFlag = power.batteryFlag;
-            // 128 - 120 is 8, the Windows battery flag for "charging", so this reports charging
-            // rather than plugged in.
-            if ((batteryFlag & (128 - 120)) == (128 - 120))
+            // 8 is the Windows battery flag for "charging", so this reports charging rather than
+            // plugged in.
+            if ((batteryFlag & 8) == 8)
             {
                 isAConline = true;
             }
